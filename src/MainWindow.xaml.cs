@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using SGP.NET;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using Button = System.Windows.Controls.Button;
@@ -121,4 +120,45 @@ internal sealed class HeatmapCanvas : System.Windows.FrameworkElement
             }
         }
     }
+}
+
+/// <summary>
+/// The taskbar: a topmost bar along the bottom of the work area with the clock, the ticker text
+/// and the tool buttons, and a context menu.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private readonly TaskbarSettings _settings;
+
+    public MainWindow(TaskbarSettings settings)
+    {
+        _settings = settings;
+        InitializeComponent();
+        PlaceOnWorkArea();
+        SystemParameters.StaticPropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(SystemParameters.WorkArea)) PlaceOnWorkArea();
+        };
+    }
+
+    private void PlaceOnWorkArea()
+    {
+        var area = SystemParameters.WorkArea;
+        Left = area.Left;
+        Width = area.Width;
+        Top = area.Bottom - Height;
+    }
+
+    /// <summary>Saves the settings after a change made from the bar.</summary>
+    private void SaveSettings() => SettingsManager.Save(_settings);
+
+    private void Restart_Click(object sender, RoutedEventArgs e)
+    {
+        // The new instance waits in TaskbarRestartHandoff until this one has exited.
+        using var current = System.Diagnostics.Process.GetCurrentProcess();
+        System.Diagnostics.Process.Start(TaskbarRestartHandoff.CreateStartInfo(current));
+        System.Windows.Application.Current.Shutdown();
+    }
+
+    private void Exit_Click(object sender, RoutedEventArgs e) => Close();
 }

@@ -613,7 +613,7 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
         if (_recordingsGrid?.SelectedItem is not RecordingRow row) return;
         if (_enhancedRecordingPlayerEnabled)
         {
-            var player = new RtlRecordingPlayerWindow(row.Path);
+            var player = new RecordingPlayerWindow(row.Path);
             var owner = Application.Current?.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive);
             if (owner != null) player.Owner = owner;
             player.Show();

@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using NAudio.Dsp;
 using NAudio.Wave;
 
 namespace LandaLia;
@@ -290,9 +289,9 @@ public sealed class RtlSdrMemoryScanner : IDisposable
     private readonly object _channelLock = new object();
     private readonly List<MemoryChannel> _channels = new List<MemoryChannel>();
     private readonly Dictionary<Guid, DateTime> _temporaryChannelSkipsUtc = new Dictionary<Guid, DateTime>();
-    private readonly DsdNeoDecoder _digitalDecoder = new DsdNeoDecoder();
+    private readonly SdrPlayDsdNeoDecoder _digitalDecoder = new SdrPlayDsdNeoDecoder();
     private readonly SdrPlayDigitalScanGate _digitalGate = new SdrPlayDigitalScanGate();
-    private readonly ConcurrentQueue<DsdNeoDecodedAudioEventArgs> _digitalAudio = new ConcurrentQueue<DsdNeoDecodedAudioEventArgs>();
+    private readonly ConcurrentQueue<SdrPlayDsdNeoDecodedAudioEventArgs> _digitalAudio = new ConcurrentQueue<SdrPlayDsdNeoDecodedAudioEventArgs>();
 
     private Guid? _peakMemoryTarget;
     private CancellationTokenSource _scanCts;
@@ -562,7 +561,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
         RaiseStatus(message);
     }
 
-    private void DigitalDecoder_DecodedAudioAvailable(object sender, DsdNeoDecodedAudioEventArgs e)
+    private void DigitalDecoder_DecodedAudioAvailable(object sender, SdrPlayDsdNeoDecodedAudioEventArgs e)
     {
         if (!_acceptDigitalAudio || e.Samples.Length == 0)
         {
@@ -579,9 +578,9 @@ public sealed class RtlSdrMemoryScanner : IDisposable
         _digitalAudio.Enqueue(e);
     }
 
-    private List<DsdNeoDecodedAudioEventArgs> CollectDigitalAudio()
+    private List<SdrPlayDsdNeoDecodedAudioEventArgs> CollectDigitalAudio()
     {
-        var collected = new List<DsdNeoDecodedAudioEventArgs>();
+        var collected = new List<SdrPlayDsdNeoDecodedAudioEventArgs>();
 
         while (_digitalAudio.TryDequeue(out var item))
         {
@@ -597,7 +596,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
         return collected;
     }
 
-    private void WriteDecodedAudio(DsdNeoDecodedAudioEventArgs e, MemoryChannel channel)
+    private void WriteDecodedAudio(SdrPlayDsdNeoDecodedAudioEventArgs e, MemoryChannel channel)
     {
         var samples = ResampleDigitalAudio(e.Samples, e.SampleRate, AudioSampleRate);
         var volume = channel.AudioVolume;
@@ -1378,7 +1377,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                     var rawLevelDb = CalculatePowerDbFs(buffer, bytesRead);
                     var levelDb = SmoothSignalLevel(rawLevelDb);
                     var isDigital = channel.Modulation is DemodulationMode.DStar or DemodulationMode.Ysf;
-                    List<DsdNeoDecodedAudioEventArgs> digitalAudio = null;
+                    List<SdrPlayDsdNeoDecodedAudioEventArgs> digitalAudio = null;
 
                     // Digital channels feed every buffer to the decoder whether or not squelch is
                     // open, because the decoder's voice output is what opens the digital gate.
@@ -1664,7 +1663,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
         // first samples it sees come from the new frequency.
         if (channel.Modulation is DemodulationMode.DStar or DemodulationMode.Ysf)
         {
-            _digitalDecoder.Prepare(channel.Modulation == DemodulationMode.DStar ? DsdNeoMode.DStar : DsdNeoMode.Ysf);
+            _digitalDecoder.Prepare(channel.Modulation == DemodulationMode.DStar ? SdrPlayDsdNeoMode.DStar : SdrPlayDsdNeoMode.Ysf);
         }
 
         _device.ResetBuffer();
@@ -1775,10 +1774,10 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 DemodulateAm(iq, length, channel.AudioVolume);
                 return;
             case DemodulationMode.DStar:
-                _digitalDecoder.ProcessIq(DsdNeoMode.DStar, iq, length, Options.SampleRate);
+                _digitalDecoder.ProcessIq(SdrPlayDsdNeoMode.DStar, iq, length, Options.SampleRate);
                 return;
             case DemodulationMode.Ysf:
-                _digitalDecoder.ProcessIq(DsdNeoMode.Ysf, iq, length, Options.SampleRate);
+                _digitalDecoder.ProcessIq(SdrPlayDsdNeoMode.Ysf, iq, length, Options.SampleRate);
                 return;
             case DemodulationMode.Usb:
             case DemodulationMode.Lsb:

@@ -331,3 +331,21 @@ namespace LandaLia
         }
     }
 }
+
+namespace LandaLia
+{
+    public enum SdrDeviceType
+    {
+        None,
+        SdrPlayRsp1B,
+        RtlSdr
+    }
+
+    public enum PreferredSdrDevice
+    {
+        SdrPlayFirst,
+        RtlSdrFirst,
+        OnlySdrPlay,
+        OnlyRtlSdr
+    }
+}

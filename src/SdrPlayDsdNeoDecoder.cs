@@ -111,6 +111,27 @@ public sealed class SdrPlayDsdNeoDecoder : IDisposable
         }
     }
 
+    /// <summary>
+    /// Takes interleaved unsigned 8-bit RTL-SDR I/Q, centred on 127.5, and passes it on as 16-bit
+    /// I and Q to the converter above.
+    /// </summary>
+    public void ProcessIq(SdrPlayDsdNeoMode mode, byte[] iq, int length, uint sampleRate)
+    {
+        if (iq is null)
+            return;
+
+        var count = Math.Min(length, iq.Length) / 2;
+        var inputI = new short[count];
+        var inputQ = new short[count];
+        for (var n = 0; n < count; n++)
+        {
+            inputI[n] = (short)((iq[2 * n] - 127.5f) * 256f);
+            inputQ[n] = (short)((iq[2 * n + 1] - 127.5f) * 256f);
+        }
+
+        ProcessIq(mode, inputI, inputQ, sampleRate);
+    }
+
     /// <summary>Start or restart DSD-neo for the requested mode.</summary>
     public bool Prepare(SdrPlayDsdNeoMode mode)
     {
@@ -662,4 +683,12 @@ internal sealed class SdrPlayDStarVoiceFilter
             samples[i] = (float)y;
         }
     }
+}
+
+/// <summary>Auto lets DSD-neo detect the protocol itself ("-fa").</summary>
+public enum SdrPlayDsdNeoMode
+{
+    Auto,
+    DStar,
+    Ysf
 }

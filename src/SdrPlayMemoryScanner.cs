@@ -132,7 +132,7 @@ namespace LandaLia
                 // on the decoder thread, so the count is approximate.
                 while (_digitalAudio.Count >= 100)
                 {
-                    _digitalAudio.TryDequeue(out _);
+                    _digitalAudio.TryDequeue(out var _);
                 }
 
                 _digitalAudio.Enqueue(frame);

@@ -514,7 +514,7 @@ private TabItem NewTab(string header, UIElement content, Style style)
         }
     }
 
-    private void OpenSelectedRecording() { if (_recordingsGrid?.SelectedItem is RecordingRow row) { if(_enhancedRecordingPlayerEnabled){var player=new SdrPlayRecordingPlayerWindow(row.Path); var owner=Application.Current?.Windows.OfType<Window>().FirstOrDefault(window=>window.IsActive); if(owner!=null) player.Owner=owner; player.Show(); return;} OpenPath(row.Path); } }
+    private void OpenSelectedRecording() { if (_recordingsGrid?.SelectedItem is RecordingRow row) { if(_enhancedRecordingPlayerEnabled){var player=new RecordingPlayerWindow(row.Path); var owner=Application.Current?.Windows.OfType<Window>().FirstOrDefault(window=>window.IsActive); if(owner!=null) player.Owner=owner; player.Show(); return;} OpenPath(row.Path); } }
     private static void OpenPath(string path) { try { Directory.CreateDirectory(Directory.Exists(path) ? path : Path.GetDirectoryName(path)); Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); } catch { } }
 
     private void LoadActivity()

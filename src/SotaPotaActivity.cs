@@ -164,3 +164,9 @@ public sealed class SotaPotaActivityErrorEventArgs : EventArgs
 
     public DateTimeOffset? AttemptTimeUtc { get; }
 }
+
+public enum RadioActivationProgram
+{
+    Sota,
+    Pota
+}

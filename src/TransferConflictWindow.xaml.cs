@@ -38,3 +38,12 @@ public partial class TransferConflictWindow : Window
     private void SkipAll_Click(object sender, RoutedEventArgs e) => Finish(TransferConflictDecision.SkipAll);
     private void Cancel_Click(object sender, RoutedEventArgs e) => Finish(TransferConflictDecision.Cancel);
 }
+
+public enum TransferConflictDecision
+{
+    Overwrite,
+    OverwriteAll,
+    Skip,
+    SkipAll,
+    Cancel
+}
