@@ -130,6 +130,9 @@ public partial class MainWindow : Window
 {
     private readonly TaskbarSettings _settings;
 
+    // The RTL-SDR memory scanner belongs to the bar, so it keeps running while its window is closed.
+    private readonly RtlSdrMemoryScanner _rtl = new();
+
     public MainWindow(TaskbarSettings settings)
     {
         _settings = settings;
@@ -161,4 +164,10 @@ public partial class MainWindow : Window
     }
 
     private void Exit_Click(object sender, RoutedEventArgs e) => Close();
+
+    protected override void OnClosed(EventArgs e)
+    {
+        _rtl.Dispose();
+        base.OnClosed(e);
+    }
 }
