@@ -138,6 +138,7 @@ public partial class MainWindow : Window
         _settings = settings;
         InitializeComponent();
         PlaceOnWorkArea();
+        ApplyRtlRecording();
         SystemParameters.StaticPropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(SystemParameters.WorkArea)) PlaceOnWorkArea();
@@ -168,6 +169,7 @@ public partial class MainWindow : Window
     protected override void OnClosed(EventArgs e)
     {
         _rtl.Dispose();
+        _rtlRecorder?.Dispose();
         base.OnClosed(e);
     }
 }
