@@ -139,6 +139,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         PlaceOnWorkArea();
         ApplyRtlRecording();
+        AttachRtlStreaming();
         SystemParameters.StaticPropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(SystemParameters.WorkArea)) PlaceOnWorkArea();
@@ -168,6 +169,8 @@ public partial class MainWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
+        // Off the UI thread: the controller's Dispose blocks on its own async stop.
+        Task.Run(_rtlStreaming.Dispose).Wait();
         _rtl.Dispose();
         _rtlRecorder?.Dispose();
         base.OnClosed(e);
