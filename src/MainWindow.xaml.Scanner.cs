@@ -3,7 +3,8 @@ using System.Windows;
 namespace LandaLia;
 
 /// <summary>
-/// The bar's "Scanner" button: opens the window of the RTL-SDR scanner, or brings it forward.
+/// The bar's "Scanner" button: opens the window of the RTL-SDR scanner, or brings it forward,
+/// unless the detector picks an SDRplay receiver (MainWindow.xaml.SdrPlay.cs).
 /// </summary>
 public partial class MainWindow
 {
@@ -12,13 +13,16 @@ public partial class MainWindow
     private readonly RadioSpectrumFeed _rtlFeed = new();
     private RtlSdrScannerWindow? _rtlWindow;
 
-    private void Scanner_Click(object sender, RoutedEventArgs e)
+    private async void Scanner_Click(object sender, RoutedEventArgs e)
     {
         if (_rtlWindow != null)
         {
             _rtlWindow.Activate();
             return;
         }
+
+        if (await OpenSdrPlayScannerIfChosenAsync((UIElement)sender))
+            return;
 
         _rtlWindow = new RtlSdrScannerWindow(_rtl, _rtlFeed, _settings.RecordRtlTransmissionsToMp3, SetRtlRecording);
         _rtlWindow.Closed += (_, _) => _rtlWindow = null;

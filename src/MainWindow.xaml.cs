@@ -173,6 +173,8 @@ public partial class MainWindow : Window
         Task.Run(_rtlStreaming.Dispose).Wait();
         _rtl.Dispose();
         _rtlRecorder?.Dispose();
+        _sdrPlay.Dispose();
+        _sdrPlayRecorder?.Dispose();
         base.OnClosed(e);
     }
 }

@@ -19,10 +19,6 @@ namespace LandaLia
             // visible through Options and later writes through Options reach the engine.
             Options = new SdrPlayFeatureScanner.ScannerOptions(Engine.Options);
             Engine.Options.SampleRate = 2_000_000;
-            Engine.Options.LnaState = 9;
-            // A gain reduction of 59 dB reads back through Options.TunerGainTenthsDb as 0 tenths
-            // of a dB.
-            Engine.Options.ManualGainReductionDb = 59;
             Engine.Options.EnableAgc = false;
             Engine.Options.FmDeviationHz = 5000;
             // Each handler re-raises the engine event with this wrapper as sender, and channel

@@ -2057,7 +2057,10 @@ namespace LandaLia
             _demodulator.Reset();
             _audioDenoiser.Reset();
             _sideband.Reset();
+            _acceptDigitalAudio = false;
             _digitalDecoder.ResetSignal();
+            _digitalAudio.Clear();
+            _digitalGate.Reset();
             _candidateUtc = DateTime.MinValue;
             _lastSignalUtc = DateTime.MinValue;
             _level = -120;
