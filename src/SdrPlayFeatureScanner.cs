@@ -91,10 +91,10 @@ namespace LandaLia
             // Every channel is validated before the swap. If one is invalid, the method throws and
             // the previous list stays in place for both this wrapper and the engine.
             foreach (var c in copied) c.Validate();
-            // The list is replaced under the lock while the engine is updated outside it. Convert
-            // and CurrentChannel may therefore briefly see the new list alongside the engine's old
-            // one.
-            lock (_sync) _channels = copied;
+            // The engine takes the list first, so one it refuses (outside 10 kHz to 2 GHz) leaves
+            // both lists as they were. The list is replaced under the lock while the engine is
+            // updated outside it, so Convert and CurrentChannel may briefly see the engine's new
+            // list alongside the old one.
             Engine.SetChannels(copied.Select(c => new SdrPlayMemoryScanner.MemoryChannel
             {
                 Id = c.Id,
@@ -112,6 +112,7 @@ namespace LandaLia
                 ScanResumeSeconds = c.ScanResumeSeconds,
                 Modulation = Enum.Parse<SdrPlayMemoryScanner.DemodulationMode>(c.Modulation.ToString())
             }));
+            lock (_sync) _channels = copied;
         }
 
         public Task StartAsync(uint index = 0, CancellationToken cancellationToken = default) => Engine.StartAsync((int)index, cancellationToken);

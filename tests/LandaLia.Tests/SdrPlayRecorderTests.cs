@@ -6,7 +6,8 @@ namespace LandaLia.Tests;
 
 /// <summary>
 /// The SDRplay transmission recorder on Debian's ffmpeg, fed 16-bit mono PCM at 48 kHz as the bar
-/// feeds it from the scanner's audio.
+/// feeds it from the scanner's audio, and the scanner's memory list (the device itself runs on
+/// Windows only).
 /// </summary>
 public class SdrPlayRecorderTests
 {
@@ -67,5 +68,18 @@ public class SdrPlayRecorderTests
         Assert.IsType<FileNotFoundException>(error);
         Assert.False(recorder.IsRecording);
         Assert.False(Directory.Exists(recorder.RecordingsDirectory));
+    }
+
+    [Fact]
+    public void MemoryListTheEngineRefusesLeavesTheScannersListAsItWas()
+    {
+        using var scanner = new SdrPlayFeatureScanner();
+        scanner.SetChannels([new SdrPlayFeatureScanner.MemoryChannel { Name = "Repeater", FrequencyHz = 145_500_000 }]);
+
+        // 3 GHz passes the wrapper's own check but lies above the RSP1B's 2 GHz.
+        Assert.Throws<InvalidOperationException>(() =>
+            scanner.SetChannels([new SdrPlayFeatureScanner.MemoryChannel { Name = "Too high", FrequencyHz = 3_000_000_000 }]));
+        Assert.Equal("Repeater", Assert.Single(scanner.Channels).Name);
+        Assert.Equal("Repeater", Assert.Single(scanner.Engine.Channels).Name);
     }
 }
