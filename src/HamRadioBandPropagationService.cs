@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -429,10 +430,11 @@ namespace LandaLia
 
         /// <summary>
         /// Matching is a case-insensitive substring test over the name attribute, the location
-        /// attribute and the element text together. The first element that matches and holds a
+        /// attribute and the element text together; a keyword never matches right after a digit,
+        /// so "2m" does not match inside "12m-10m". The first element that matches and holds a
         /// non-empty condition wins.
         /// </summary>
-        private static string FindVhfPhenomenon(XElement root, IEnumerable<string> keywords)
+        internal static string FindVhfPhenomenon(XElement root, IEnumerable<string> keywords)
         {
             string[] normalizedKeywords = keywords
                 .Where(keyword => !string.IsNullOrWhiteSpace(keyword))
@@ -448,7 +450,7 @@ namespace LandaLia
                 string elementText = $"{name} {location} {element.Value}";
 
                 bool containsKeyword = normalizedKeywords.Any(
-                    keyword => elementText.Contains(keyword, StringComparison.OrdinalIgnoreCase));
+                    keyword => Regex.IsMatch(elementText, @"(?<!\d)" + Regex.Escape(keyword), RegexOptions.IgnoreCase));
 
                 if (!containsKeyword)
                 {

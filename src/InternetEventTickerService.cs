@@ -204,7 +204,7 @@ namespace LandaLia
                 // The moon lookup runs after the other three requests and never throws. A failure
                 // leaves MoonEvent empty, which removes it from the rotation.
                 MoonEvent = await GetNearestMoonEventAsync(lat, lon, utcOffsetSeconds);
-                var nextEvent = FindNextWeatherEvent(weather.RootElement);
+                var nextEvent = FindNextWeatherEvent(weather.RootElement, utcOffsetSeconds);
                 var place = _location.Name;
                 var currentWeather = WeatherDescription(currentCode);
                 var nextText = nextEvent is null
@@ -417,21 +417,23 @@ namespace LandaLia
             _ => "variable weather"
         };
 
-        private static (int Minutes, int Code)? FindNextWeatherEvent(JsonElement root)
+        internal static (int Minutes, int Code)? FindNextWeatherEvent(JsonElement root, int utcOffsetSeconds)
         {
             if (!root.TryGetProperty("minutely_15", out var block)) return null;
             var times = block.GetProperty("time");
             var precipitation = block.GetProperty("precipitation");
             var codes = block.GetProperty("weather_code");
-            var now = DateTime.Now;
+            // The forecast URL asks for timezone=auto, so the slots are in the location's own
+            // time, and "now" is taken in that zone too.
+            var now = DateTime.UtcNow.AddSeconds(utcOffsetSeconds);
             // Clamp to the shortest of the three arrays so a truncated time, precipitation or
             // weather_code array cannot cause an index past its end.
             var count = Math.Min(times.GetArrayLength(), Math.Min(precipitation.GetArrayLength(), codes.GetArrayLength()));
             for (var i = 0; i < count; i++)
             {
-                // Timestamps have no offset and are parsed as local machine time, because the
-                // forecast URL asks for timezone=auto. Slots already in the past are skipped, so a
-                // slot that started a few minutes ago is never reported.
+                // Timestamps have no offset and are compared with the location's time. Slots
+                // already in the past are skipped, so a slot that started a few minutes ago is
+                // never reported.
                 if (!DateTime.TryParse(times[i].GetString(), out var timestamp) || timestamp < now) continue;
                 var minutes = Math.Max(0, (int)Math.Round((timestamp - now).TotalMinutes));
                 // The look-ahead is capped at three hours. The array is in time order, so once one

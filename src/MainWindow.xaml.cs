@@ -139,6 +139,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         PlaceOnWorkArea();
         ApplyRtlRecording();
+        StartTaskbarParts();
         SystemParameters.StaticPropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(SystemParameters.WorkArea)) PlaceOnWorkArea();
@@ -168,6 +169,7 @@ public partial class MainWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
+        StopTaskbarParts();
         _rtl.Dispose();
         _rtlRecorder?.Dispose();
         base.OnClosed(e);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows.Threading;
@@ -169,4 +170,176 @@ public enum RadioActivationProgram
 {
     Sota,
     Pota
+}
+
+/// <summary>
+/// Fetches the current SOTA and POTA activator spots every RefreshMinutes and raises
+/// ActivityUpdated with the MaximumStations newest stations of each program, or ActivityFailed.
+/// </summary>
+public sealed class SotaPotaActivityService : IDisposable
+{
+    private readonly HttpClient _httpClient = new()
+    {
+        Timeout = TimeSpan.FromSeconds(15)
+    };
+
+    private DispatcherTimer? _refreshTimer;
+    private bool _refreshing;
+
+    /// <summary>
+    /// The 50 newest SOTA spots; a station spotted again appears more than once.
+    /// </summary>
+    public string SotaSpotsUrl { get; set; } = "https://api2.sota.org.uk/api/spots/50/all";
+
+    /// <summary>
+    /// The current POTA activator spots.
+    /// </summary>
+    public string PotaSpotsUrl { get; set; } = "https://api.pota.app/spot/activator";
+
+    public int RefreshMinutes { get; set; } = 2;
+    public int MaximumStations { get; set; } = 10;
+
+    public event EventHandler<SotaPotaActivityEventArgs>? ActivityUpdated;
+    public event EventHandler<SotaPotaActivityErrorEventArgs>? ActivityFailed;
+
+    /// <summary>
+    /// Fetches at once and then every RefreshMinutes (at least one). Create on the UI thread.
+    /// </summary>
+    public void Start()
+    {
+        if (this._refreshTimer != null)
+        {
+            return;
+        }
+
+        this._refreshTimer = new DispatcherTimer
+        {
+            Interval = TimeSpan.FromMinutes(Math.Max(1, this.RefreshMinutes))
+        };
+        // RefreshAsync reports its own errors, so the async void tick cannot throw.
+        this._refreshTimer.Tick += async (_, _) => await this.RefreshAsync();
+        this._refreshTimer.Start();
+        _ = this.RefreshAsync();
+    }
+
+    /// <summary>
+    /// Fetches both programs and raises ActivityUpdated, or ActivityFailed when either fetch or
+    /// its parsing fails. A call while another refresh runs is dropped.
+    /// </summary>
+    public async Task RefreshAsync()
+    {
+        if (this._refreshing)
+        {
+            return;
+        }
+
+        this._refreshing = true;
+        try
+        {
+            var SotaTask = this.GetSpotsAsync(this.SotaSpotsUrl, RadioActivationProgram.Sota);
+            var PotaTask = this.GetSpotsAsync(this.PotaSpotsUrl, RadioActivationProgram.Pota);
+            await Task.WhenAll(SotaTask, PotaTask);
+
+            this.ActivityUpdated?.Invoke(this,
+                new SotaPotaActivityEventArgs(SotaTask.Result, PotaTask.Result, DateTimeOffset.UtcNow));
+        }
+        catch (Exception Error)
+        {
+            this.ActivityFailed?.Invoke(this, new SotaPotaActivityErrorEventArgs(Error, DateTimeOffset.UtcNow));
+        }
+        finally
+        {
+            this._refreshing = false;
+        }
+    }
+
+    private async Task<IReadOnlyList<RadioActivationSpot>> GetSpotsAsync(string url, RadioActivationProgram program)
+    {
+        using var Document = JsonDocument.Parse(await this._httpClient.GetStringAsync(url));
+
+        // One spot per station, its newest, and the newest stations first.
+        return Document.RootElement.EnumerateArray()
+            .Select(Item => program == RadioActivationProgram.Sota ? ReadSotaSpot(Item) : ReadPotaSpot(Item))
+            .GroupBy(Spot => Spot.ActivatorCallsign, StringComparer.OrdinalIgnoreCase)
+            .Select(Station => Station.MaxBy(Spot => Spot.SpotTimeUtc)!)
+            .OrderByDescending(Spot => Spot.SpotTimeUtc)
+            .Take(Math.Max(0, this.MaximumStations))
+            .ToList();
+    }
+
+    private static RadioActivationSpot ReadSotaSpot(JsonElement item)
+    {
+        // SOTA gives the frequency in MHz; "callsign" is the spotter.
+        return new RadioActivationSpot
+        {
+            Program = RadioActivationProgram.Sota,
+            ActivatorCallsign = ReadText(item, "activatorCallsign"),
+            Reference = $"{ReadText(item, "associationCode")}/{ReadText(item, "summitCode")}",
+            LocationName = ReadText(item, "summitDetails"),
+            FrequencyKHz = ReadNumber(item, "frequency") * 1000,
+            Mode = ReadText(item, "mode"),
+            SpotTimeUtc = ReadTime(item, "timeStamp"),
+            Comments = ReadText(item, "comments"),
+            Spotter = ReadText(item, "callsign"),
+        };
+    }
+
+    private static RadioActivationSpot ReadPotaSpot(JsonElement item)
+    {
+        // POTA gives the frequency in kHz and the grid square in six or four characters.
+        string Grid = ReadText(item, "grid6");
+
+        return new RadioActivationSpot
+        {
+            Program = RadioActivationProgram.Pota,
+            ActivatorCallsign = ReadText(item, "activator"),
+            Reference = ReadText(item, "reference"),
+            LocationName = ReadText(item, "name"),
+            LocationDescription = ReadText(item, "locationDesc"),
+            Grid = Grid.Length > 0 ? Grid : ReadText(item, "grid4"),
+            FrequencyKHz = ReadNumber(item, "frequency"),
+            Mode = ReadText(item, "mode"),
+            SpotTimeUtc = ReadTime(item, "spotTime"),
+            Comments = ReadText(item, "comments"),
+            Spotter = ReadText(item, "spotter"),
+            Latitude = ReadNumber(item, "latitude"),
+            Longitude = ReadNumber(item, "longitude"),
+        };
+    }
+
+    private static string ReadText(JsonElement item, string name)
+    {
+        // A missing field or JSON null reads as empty text.
+        return item.TryGetProperty(name, out var Value) && Value.ValueKind == JsonValueKind.String
+            ? Value.GetString()!.Trim()
+            : string.Empty;
+    }
+
+    private static double? ReadNumber(JsonElement item, string name)
+    {
+        // The servers send numbers either as JSON numbers or as text.
+        if (item.TryGetProperty(name, out var Value) && Value.ValueKind == JsonValueKind.Number)
+        {
+            return Value.GetDouble();
+        }
+
+        return double.TryParse(ReadText(item, name), NumberStyles.Float, CultureInfo.InvariantCulture, out double Number)
+            ? Number
+            : null;
+    }
+
+    private static DateTimeOffset ReadTime(JsonElement item, string name)
+    {
+        // Both servers give UTC times without an offset; an unreadable time counts as the oldest.
+        DateTimeOffset.TryParse(ReadText(item, name), CultureInfo.InvariantCulture,
+            DateTimeStyles.AssumeUniversal, out DateTimeOffset Time);
+        return Time;
+    }
+
+    public void Dispose()
+    {
+        this._refreshTimer?.Stop();
+        this._refreshTimer = null;
+        this._httpClient.Dispose();
+    }
 }
