@@ -20,7 +20,7 @@ public partial class MainWindow
             return;
         }
 
-        _rtlWindow = new RtlSdrScannerWindow(_rtl, _rtlFeed, _settings.RecordRtlTransmissionsToMp3, SetRtlRecording);
+        _rtlWindow = new RtlSdrScannerWindow(_rtl, _rtlFeed, _settings.RecordRtlTransmissionsToMp3, SetRtlRecording, this);
         _rtlWindow.Closed += (_, _) => _rtlWindow = null;
         _rtlWindow.Show();
     }

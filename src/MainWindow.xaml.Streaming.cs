@@ -80,5 +80,6 @@ public partial class MainWindow
         _rtl.Options.SignalSmoothingFactor = e.SmoothingFactor;
         _rtl.ApplyTunerSettingsLive(e.RtlAgc, (int)Math.Round(e.GainDb * 10));
         _rtlStreaming.UpdateReceiverSettings();
+        _rtlWindow?.ReceiverSettingsReceived();
     }
 }

@@ -32,11 +32,13 @@ public partial class RtlSdrScannerWindow : Window
 
     /// <param name="feed">The scope's feed; it lives as long as the scanner and holds its peak memory and noise reduction.</param>
     /// <param name="setRecording">Switches MP3 recording of the scanner on or off and saves it.</param>
-    internal RtlSdrScannerWindow(RtlSdrMemoryScanner scanner, RadioSpectrumFeed feed, bool recording, Action<bool> setRecording)
+    /// <param name="bar">The bar, which streams the scanner to the internet.</param>
+    internal RtlSdrScannerWindow(RtlSdrMemoryScanner scanner, RadioSpectrumFeed feed, bool recording, Action<bool> setRecording, MainWindow bar)
     {
         _rtl = scanner;
         _feed = feed;
         _setRecording = setRecording;
+        _bar = bar;
         CustomWindowTheme.Apply(this);
         InitializeComponent();
         Width = Math.Min(1200, SystemParameters.WorkArea.Width - 30);
@@ -51,11 +53,7 @@ public partial class RtlSdrScannerWindow : Window
         Scope.Feed = _feed;
 
         RecordBox.IsChecked = recording;
-        SquelchSlider.Value = _rtl.Options.GlobalSquelchDb;
-        SquelchText.Text = $"{_rtl.Options.GlobalSquelchDb:F1} dB";
-        GainSlider.Value = (_rtl.Options.TunerGainTenthsDb ?? 0) / 10.0;
-        GainText.Text = _rtl.Options.TunerGainTenthsDb is { } gain ? $"{gain / 10.0:F1} dB" : "AUTO";
-        AgcBox.IsChecked = _rtl.Options.EnableRtlAgc;
+        ShowReceiverSettings();
         PeakMemoryBox.IsChecked = _feed.PeakMemory.Enabled;
         var noise = _feed.NoiseReduction.Settings;
         NoiseBox.IsChecked = noise.Enabled;
@@ -72,6 +70,8 @@ public partial class RtlSdrScannerWindow : Window
         ContrastSlider.Value = effects.Contrast;
         LineWidthSlider.Value = effects.LineWidth;
         FontScaleSlider.Value = _feed.ScopeFontScale;
+        StreamUserBox.Text = _bar.InternetScannerUserName;
+        ShowStreaming();
 
         _insights = new RtlScannerInsights(() => _rtl);
         foreach (var tab in _insights.CreateTabs((Style)FindResource("ScannerTabStyle")))
@@ -220,6 +220,7 @@ public partial class RtlSdrScannerWindow : Window
         if (!_ready) return;
         _rtl.SetGlobalSquelch(SquelchSlider.Value);
         SquelchText.Text = $"{SquelchSlider.Value:F1} dB";
+        _bar.UpdateRtlStreamingReceiverSettings();
     }
 
     private void Guard_Click(object sender, RoutedEventArgs e) => _insights.SetInterferenceGuardEnabled(GuardBox.IsChecked == true);
@@ -239,6 +240,8 @@ public partial class RtlSdrScannerWindow : Window
         {
             StatusText.Text = "Tuner: " + ex.Message;
         }
+
+        _bar.UpdateRtlStreamingReceiverSettings();
     }
 
     private void PeakMemory_Click(object sender, RoutedEventArgs e) => _feed.PeakMemory.Enabled = PeakMemoryBox.IsChecked == true;
