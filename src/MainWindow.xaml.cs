@@ -139,6 +139,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         PlaceOnWorkArea();
         ApplyRtlRecording();
+        StartTaskbarParts();
         AttachRtlStreaming();
         SystemParameters.StaticPropertyChanged += (_, e) =>
         {
@@ -169,6 +170,7 @@ public partial class MainWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
+        StopTaskbarParts();
         // Off the UI thread: the controller's Dispose blocks on its own async stop.
         Task.Run(_rtlStreaming.Dispose).Wait();
         _rtl.Dispose();
