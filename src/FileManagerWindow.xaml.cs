@@ -90,6 +90,31 @@ namespace LandaLia
             Grid.SetColumn(nameBox, 1);
             grid.Children.Add(nameBox);
 
+            // Files get the attribute check boxes and the created/modified rows that Apply reads.
+            if (!isDir)
+            {
+                var info = new FileInfo(originalPath);
+                var header = new StackPanel { Children = { new TextBlock { Text = "❯ Attributes and dates", FontWeight = FontWeights.Bold } } };
+                Grid.SetRow(header, 1);
+                Grid.SetColumnSpan(header, 2);
+                grid.Children.Add(header);
+                var letters = new[] { ("Archive (A)", FileAttributes.Archive), ("Read-only (R)", FileAttributes.ReadOnly), ("Hidden (H)", FileAttributes.Hidden), ("System (S)", FileAttributes.System) };
+                for (int i = 0; i < letters.Length; i++)
+                {
+                    var check = new CheckBox { Content = letters[i].Item1, IsChecked = info.Attributes.HasFlag(letters[i].Item2), Margin = new Thickness(0, 0, 0, 6) };
+                    Grid.SetRow(check, 2 + i / 2);
+                    Grid.SetColumn(check, i % 2);
+                    grid.Children.Add(check);
+                }
+                foreach (var (row, label, time) in new[] { (4, "Created", info.CreationTime), (5, "Modified", info.LastWriteTime) })
+                {
+                    var group = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
+                    group.Children.Add(new DatePicker { SelectedDate = time.Date, Width = 130 });
+                    group.Children.Add(new TextBox { Text = time.ToString("HH:mm:ss"), Width = 70, Margin = new Thickness(6, 0, 0, 0) });
+                    AddRow(grid, row, label, group);
+                }
+            }
+
             var saveBtn = new Button { Content = "💾 Apply", Width = 140, Height = 36 };
             saveBtn.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White);
             saveBtn.ToolTip = "Save changes to the selected file";
@@ -166,9 +191,9 @@ namespace LandaLia
                         // parses as a TimeSpan. For example, a date of 2025-06-06 with "14:30"
                         // gives 2025-06-06 14:30.
                         if (cDate != null && cDate.SelectedDate.HasValue && TimeSpan.TryParse(cTime?.Text, out var cSpan))
-                            File.SetLastWriteTime(targetFullPath, cDate.SelectedDate.Value.Date + cSpan);
+                            File.SetCreationTime(targetFullPath, cDate.SelectedDate.Value.Date + cSpan);
                         if (mDate != null && mDate.SelectedDate.HasValue && TimeSpan.TryParse(mTime?.Text, out var mSpan))
-                            File.SetCreationTime(targetFullPath, mDate.SelectedDate.Value.Date + mSpan);
+                            File.SetLastWriteTime(targetFullPath, mDate.SelectedDate.Value.Date + mSpan);
                     }
 
                     // The in-memory item is kept in step with the disk, so the name and path stay
@@ -501,7 +526,7 @@ namespace LandaLia
             var root = new Grid { Margin = new Thickness(10) };
             root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(110) });
             root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            for (int i = 0; i < 9; i++) root.RowDefinitions.Add(new RowDefinition());
+            for (int i = 0; i < 11; i++) root.RowDefinitions.Add(new RowDefinition { Height = i == 9 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
 
             root.Children.Add(new TextBlock { Text = "Search for", Margin = new Thickness(0, 0, 6, 6), VerticalAlignment = VerticalAlignment.Center });
             var searchBox = new TextBox { Margin = new Thickness(0, 0, 0, 6) };

@@ -7,6 +7,8 @@ namespace LandaLia;
 /// </summary>
 public partial class MainWindow
 {
+    private void Files_Click(object sender, RoutedEventArgs e) => new FileManagerWindow().Show();
+
     private void FtpConnections_Click(object sender, RoutedEventArgs e) =>
         new FtpProfileManagerWindow { WindowStartupLocation = WindowStartupLocation.CenterScreen }.Show();
 }
