@@ -113,11 +113,11 @@ namespace LandaLia
 
                         // Each item runs through RunFtpTransferItemAsync; a false result means the
                         // item was not moved and adds nothing to completedWork.
-                        var moved = await RunFtpTransferItemAsync(progressWindow, async _ =>
+                        var moved = await RunFtpTransferItemAsync(progressWindow, async token =>
                         {
                             if (item.IsDirectory)
                             {
-                                var results = await ftp.UploadDirectory(item.FullPath, remotePath, FtpFolderSyncMode.Update, FtpRemoteExists.Overwrite);
+                                var results = await ftp.UploadDirectory(item.FullPath, remotePath, FtpFolderSyncMode.Update, FtpRemoteExists.Overwrite, token: token);
                                 if (results.Any(result => result.IsFailed))
                                     throw new IOException($"Upload failed: {item.Name}");
                                 // The local folder is deleted only after every result of the
@@ -127,7 +127,7 @@ namespace LandaLia
                             }
                             else
                             {
-                                var status = await ftp.UploadFile(item.FullPath, remotePath, FtpRemoteExists.Overwrite, true);
+                                var status = await ftp.UploadFile(item.FullPath, remotePath, FtpRemoteExists.Overwrite, true, token: token);
                                 if (status == FtpStatus.Failed)
                                     throw new IOException($"Upload failed: {item.Name}");
                                 // The local file is removed only after UploadFile returned a

@@ -130,17 +130,17 @@ namespace LandaLia
 
                     // Uploads overwrite because the conflict was already resolved above;
                     // createRemoteDir is false since remoteDir is the directory being listed.
-                    bool transferred = await RunFtpTransferItemAsync(progressWindow, async _ =>
+                    bool transferred = await RunFtpTransferItemAsync(progressWindow, async token =>
                     {
                         if (item.IsDirectory)
                         {
                             await ftp.UploadDirectory(item.FullPath, remotePath,
-                                existsMode: FtpRemoteExists.Overwrite);
+                                existsMode: FtpRemoteExists.Overwrite, token: token);
                         }
                         else
                         {
                             await ftp.UploadFile(item.FullPath, remotePath,
-                                FtpRemoteExists.Overwrite, createRemoteDir: false);
+                                FtpRemoteExists.Overwrite, createRemoteDir: false, token: token);
                         }
                     });
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.ObjectModel;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -14,6 +13,50 @@ namespace LandaLia
     /// </summary>
     public partial class FileManagerWindow : Window
     {
+        /// <summary>Connects the active panel to a profile chosen in FtpConnectionSelectorWindow.</summary>
+        private async void ConnectFtp_Click(object sender, RoutedEventArgs e)
+        {
+            var panel = _activePanel;
+            var selector = new FtpConnectionSelectorWindow { Owner = this };
+            if (selector.ShowDialog() != true || selector.SelectedProfileName is not { } profileName)
+                return;
+
+            var isLeft = ReferenceEquals(panel, LeftPanel);
+            if (isLeft) _leftFtpProfileName = profileName;
+            else _rightFtpProfileName = profileName;
+            SetFtpRemotePath(isLeft, "/");
+            // A profile that does not connect leaves the panel on its local folder.
+            if (!await ShowFtpFolderAsync(panel))
+                LoadDirectory(panel, isLeft ? _leftPath : _rightPath);
+        }
+
+        /// <summary>Takes the active panel from FTP back to its last local folder.</summary>
+        private void Local_Click(object sender, RoutedEventArgs e)
+        {
+            if (IsFtpPanel(_activePanel))
+                LoadDirectory(_activePanel, ReferenceEquals(_activePanel, LeftPanel) ? _leftPath : _rightPath);
+        }
+
+        private async void Copy_Click(object sender, RoutedEventArgs e) => await TransferToFtpAsync(move: false);
+
+        private async void Move_Click(object sender, RoutedEventArgs e) => await TransferToFtpAsync(move: true);
+
+        /// <summary>F5 and F6 send the active local panel's selection to the FTP panel beside it.</summary>
+        private async Task TransferToFtpAsync(bool move)
+        {
+            var target = ReferenceEquals(_activePanel, LeftPanel) ? RightPanel : LeftPanel;
+            if (IsFtpPanel(_activePanel) || !IsFtpPanel(target))
+            {
+                MessageBox.Show(this, "Copy and move send the selection of a local panel to an FTP panel: connect the other panel to FTP first.",
+                    "Files", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            var items = SelectedItems(_activePanel).ToArray();
+            if (move) await MoveLocalItemsToFtpAsync(target, items);
+            else await CopySelectedFilesToFtpPanelAsync(target, items);
+        }
+
         private bool IsCurrentNetworkLoad(DataGrid panel, int navigationVersion) =>
             navigationVersion == (ReferenceEquals(panel, LeftPanel) ? _leftNavigationVersion : _rightNavigationVersion);
 
@@ -49,6 +92,9 @@ namespace LandaLia
             {
                 ftp = await MyApp.FtpConnectionManager.ConnectProfileAsync(profileName) ??
                       throw new InvalidOperationException("The FTP profile was not found.");
+                // The panel may have gone back to the local disk while this connected.
+                if ((isLeft ? _leftFtpProfileName : _rightFtpProfileName) != profileName)
+                    return true;
                 // LoadFtpDirectoryAsync cancels the panel's earlier listing before its first await,
                 // so this listing's source is stored after that.
                 var load = LoadFtpDirectoryAsync(ftp, panel);

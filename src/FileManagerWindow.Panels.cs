@@ -38,7 +38,8 @@ namespace LandaLia
         private bool _commanderClosed;
 
         // The FTP side: a panel with a profile name lists that profile's remote path ("/" is the root).
-        // _ftp is the one shared client of the older transfer code (UploadItemsAsync, MoveItemsToRemoteAsync).
+        // _ftp is the one shared client of the older transfer code (UploadItemsAsync, MoveItemsToRemoteAsync);
+        // F5 and F6 use the fuller code, which connects the panel's profile, so nothing sets it.
         private AsyncFtpClient? _ftp;
         private string? _leftFtpProfileName;
         private string? _rightFtpProfileName;
@@ -263,7 +264,10 @@ namespace LandaLia
                     break;
                 case Key.F2: Rename_Click(sender, e); break;
                 case Key.F3: View_Click(sender, e); break;
+                case Key.F5: Copy_Click(sender, e); break;
+                case Key.F6: Move_Click(sender, e); break;
                 case Key.Delete: Delete_Click(sender, e); break;
+                case Key.N when ctrl: ConnectFtp_Click(sender, e); break;
                 case Key.F when ctrl: Search_Click(sender, e); break;
                 case Key.F7 when Keyboard.Modifiers == ModifierKeys.Alt: Search_Click(sender, e); break;
                 case Key.R when ctrl: RefreshPanels(); break;

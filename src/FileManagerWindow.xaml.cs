@@ -347,7 +347,7 @@ namespace LandaLia
                         IProgress<FtpProgress> progress = CreateFtpProgress(progressWindow, item.Name, item.SizeBytes_panel, completedWork, totalWork);
                         if (item.IsDirectory)
                         {
-                            await ftp!.UploadDirectory(
+                            var results = await ftp!.UploadDirectory(
                                 item.FullPath,
                                 remotePath,
                                 FtpFolderSyncMode.Mirror,
@@ -360,13 +360,15 @@ namespace LandaLia
                             // interrupted transfer never removes the source folder.
                             if (progressWindow.TransferInterrupted)
                                 throw new OperationCanceledException();
-                            // The recursive delete removes the whole local tree only after the
-                            // mirror upload has returned.
+                            if (results.Any(result => result.IsFailed))
+                                throw new IOException($"Upload failed: {item.Name}");
+                            // The recursive delete removes the whole local tree only after every
+                            // result of the mirror upload succeeded.
                             Directory.Delete(item.FullPath, true);
                             return;
                         }
 
-                        await ftp!.UploadFile(
+                        var status = await ftp!.UploadFile(
                             item.FullPath,
                             remotePath,
                             resume ? FtpRemoteExists.AddToEnd : FtpRemoteExists.Overwrite,
@@ -375,14 +377,18 @@ namespace LandaLia
                             verifyOptions: FtpVerify.None,
                             progress: progress);
                         // The same guard applies to files: the local copy is deleted only after an
-                        // uninterrupted upload.
+                        // uninterrupted upload that did not fail.
                         if (progressWindow.TransferInterrupted)
                             throw new OperationCanceledException();
+                        if (status == FtpStatus.Failed)
+                            throw new IOException($"Upload failed: {item.Name}");
                         File.Delete(item.FullPath);
                     }
 
+                    // Measured before the move deletes the item.
+                    long itemWork = GetLocalTransferSize(item);
                     await MoveCurrentAsync(resume: false);
-                    completedWork += GetLocalTransferSize(item);
+                    completedWork += itemWork;
 
                     if (progressWindow.TransferInterrupted)
                         break;
