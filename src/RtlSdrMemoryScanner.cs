@@ -1097,9 +1097,9 @@ public sealed class RtlSdrMemoryScanner : IDisposable
             _squelchOpen = false;
             _lastSignalUtc = DateTime.MinValue;
             _signalCandidateSinceUtc = DateTime.MinValue;
-            // The index is changed directly. The running loop notices only on its next channel
-            // iteration, not mid-dwell.
-            _currentIndex = GetNextEnabledChannelIndex(_currentIndex);
+            // The scan loop leaves the channel and takes the step, as for the paused steps.
+            _manualHeldMemoryStep = 1;
+            _manualNextRequested = true;
             _state = ScannerState.Scanning;
         }
     }
@@ -1114,7 +1114,8 @@ public sealed class RtlSdrMemoryScanner : IDisposable
             _squelchOpen = false;
             _lastSignalUtc = DateTime.MinValue;
             _signalCandidateSinceUtc = DateTime.MinValue;
-            _currentIndex = GetPreviousEnabledChannelIndex(_currentIndex);
+            _manualHeldMemoryStep = -1;
+            _manualNextRequested = true;
             _state = ScannerState.Scanning;
         }
     }
@@ -1532,13 +1533,13 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                     }
                 }
 
-                // After leaving a channel, the next index is chosen here. A manual step while held
-                // moves one memory and stays in Hold. Otherwise scanning continues from the memory
+                // After leaving a channel, the next index is chosen here. A manual step moves one
+                // memory and stays in Hold while held. Otherwise scanning continues from the memory
                 // nearest an auto-peak frequency if one was recorded, or else from the next
                 // enabled memory.
                 lock (_stateLock)
                 {
-                    if (_manualHold && manualStep != 0)
+                    if (manualStep != 0)
                     {
                         _currentIndex = manualStep > 0
                             ? GetNextEnabledChannelIndex(_currentIndex)
@@ -1549,7 +1550,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                         _resumeFromNearestChannelIndex = -1;
                         _peakCandidateFrequencyHz = 0;
                         _peakCandidateSinceUtc = DateTime.MinValue;
-                        _state = ScannerState.Hold;
+                        _state = _manualHold ? ScannerState.Hold : ScannerState.Scanning;
                     }
                     else if (!_manualHold)
                     {

@@ -644,8 +644,8 @@ namespace LandaLia
         /// Closes ffmpeg's stdin, waits for the encoder to finish, then keeps or deletes the file.
         /// The recording counts as stopped before any cleanup runs, and the finally block always
         /// resets the state. So a failure here never leaves the recorder stuck in the recording
-        /// state. The duration is measured up to now, after ffmpeg has exited. It therefore
-        /// includes the trailing StopDelay of silence and up to several seconds of encoder wait.
+        /// state. The duration runs up to the last signal block, as the file holds only those, so
+        /// the trailing StopDelay of silence and the encoder wait do not count.
         /// </summary>
         private void StopRecordingLocked()
         {
@@ -660,6 +660,7 @@ namespace LandaLia
             string? finalFilePath = _currentFinalFilePath;
 
             DateTime startedUtc = _recordingStartedUtc;
+            DateTime lastSignalUtc = _lastSignalUtc;
             long writtenPcmBytes = _writtenPcmBytes;
 
             _isRecording = false;
@@ -737,8 +738,7 @@ namespace LandaLia
                     }
                 }
 
-                DateTime endedUtc = DateTime.UtcNow;
-                TimeSpan duration = endedUtc - startedUtc;
+                TimeSpan duration = lastSignalUtc - startedUtc;
 
                 // A recording shorter than MinimumRecordingDuration is dropped only when
                 // DeleteShortRecordings is set. A recording with zero written PCM bytes is always
