@@ -644,7 +644,7 @@ namespace LandaLia
         /// Closes ffmpeg's stdin, waits for the encoder to finish, then keeps or deletes the file.
         /// The recording counts as stopped before any cleanup runs, and the finally block always
         /// resets the state. So a failure here never leaves the recorder stuck in the recording
-        /// state. The duration runs up to the last signal block, as the file holds only those, so
+        /// state. The duration is the length of the audio written, which is what the file holds, so
         /// the trailing StopDelay of silence and the encoder wait do not count.
         /// </summary>
         private void StopRecordingLocked()
@@ -660,7 +660,6 @@ namespace LandaLia
             string? finalFilePath = _currentFinalFilePath;
 
             DateTime startedUtc = _recordingStartedUtc;
-            DateTime lastSignalUtc = _lastSignalUtc;
             long writtenPcmBytes = _writtenPcmBytes;
 
             _isRecording = false;
@@ -738,7 +737,8 @@ namespace LandaLia
                     }
                 }
 
-                TimeSpan duration = lastSignalUtc - startedUtc;
+                TimeSpan duration = TimeSpan.FromSeconds(
+                    writtenPcmBytes / (2.0 * InputSampleRate * InputChannels));
 
                 // A recording shorter than MinimumRecordingDuration is dropped only when
                 // DeleteShortRecordings is set. A recording with zero written PCM bytes is always

@@ -644,8 +644,10 @@ namespace LandaLia
                     }
                 }
 
-                DateTime stoppedUtc = DateTime.UtcNow;
-                TimeSpan recordingDuration = stoppedUtc - startedUtc;
+                // The length of the audio written, which is what the file holds: the trailing
+                // StopDelay and the encoder wait do not count.
+                TimeSpan recordingDuration = TimeSpan.FromSeconds(
+                    writtenPcmBytes / (2.0 * InputSampleRate * InputChannels));
 
                 bool deleted =
                     DeleteShortRecordings &&

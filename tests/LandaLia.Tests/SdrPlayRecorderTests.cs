@@ -54,6 +54,13 @@ public class SdrPlayRecorderTests
             $"-v error -show_entries format=duration -of csv=p=0 \"{saved.FilePath}\"") { RedirectStandardOutput = true })!;
         var seconds = double.Parse(probe.StandardOutput.ReadToEnd(), CultureInfo.InvariantCulture);
         Assert.InRange(seconds, 1.1, 1.3);
+
+        // A lone 0.6 s block is shorter than the 700 ms minimum, whatever the stop delay adds.
+        recorder.ProcessAudioBlock(Tone(), true, 145_500_000, "Repeater", "Nfm");
+        recorder.ProcessAudioBlock(Array.Empty<byte>(), false, 145_500_000);
+        Assert.True(stopped.TryTake(out var tooShort, 10_000));
+        Assert.True(tooShort.FileWasDeletedAsTooShort);
+        Assert.False(File.Exists(tooShort.FilePath));
     }
 
     [Fact]
