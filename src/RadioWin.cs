@@ -196,9 +196,9 @@ internal sealed class RtlBufferedIqReader : IDisposable
         {
             try
             {
-                // Blocks of at least 64 KiB are requested from the driver, which blocks this
-                // thread until cancelled.
-                int code = rtlsdr_read_async(_device, _callback, IntPtr.Zero, 32, (uint)Math.Max(65536, blockLength));
+                // Blocks of the reader's own length are requested from the driver, so each read
+                // arrives as soon as it is captured; the call blocks this thread until cancelled.
+                int code = rtlsdr_read_async(_device, _callback, IntPtr.Zero, 32, (uint)blockLength);
                 if (!_stopping) _error = new IOException($"RTL-SDR USB stream ended (code {code}).");
             }
             catch (Exception ex) { _error = ex; }

@@ -19,9 +19,6 @@ public sealed class RtlSdrScannerTests : IDisposable
     public RtlSdrScannerTests()
     {
         Signal(0);
-        // The reader asks for 64 KB blocks, 136 ms apiece at 240 kS/s, and the squelch opens on the
-        // second block of a signal, so the dwell outlasts two.
-        _scanner.Options.ChannelDwellMilliseconds = 400;
         _scanner.Options.TunerSettleMilliseconds = 10;
         _scanner.Options.SquelchHangMilliseconds = 100;
         _scanner.ChannelChanged += (_, e) => _events.Add(("channel", e.Channel));
