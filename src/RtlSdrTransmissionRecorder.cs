@@ -578,6 +578,12 @@ namespace LandaLia
                         {
                             StopRecordingLocked();
                         }
+                        else if (_isRecording)
+                        {
+                            // The timer can fire a few milliseconds early; a stop that finds the
+                            // silence just short waits one more delay instead of being lost.
+                            ScheduleDelayedStopLocked();
+                        }
                     }
                 }
                 catch (TaskCanceledException)
