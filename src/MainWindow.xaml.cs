@@ -130,7 +130,8 @@ public partial class MainWindow : Window
 {
     private readonly TaskbarSettings _settings;
 
-    // The RTL-SDR memory scanner belongs to the bar, so it keeps running while its window is closed.
+    // The RTL-SDR memory scanner belongs to the bar, so its recorder and streaming outlast its
+    // window; closing the window stops the scan.
     private readonly RtlSdrMemoryScanner _rtl = new();
 
     public MainWindow(TaskbarSettings settings)
