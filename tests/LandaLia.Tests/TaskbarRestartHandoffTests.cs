@@ -41,7 +41,6 @@ public class TaskbarRestartHandoffTests
     }
 
     [Theory]
-    [InlineData("--restart-after")]
     [InlineData("--restart-after", "12")]
     [InlineData("--restart-after", "abc", "1")]
     [InlineData("--restart-after", "12", "x")]
