@@ -330,10 +330,7 @@ namespace LandaLia
             return "No supported SDR receiver is connected.";
         }
     }
-}
 
-namespace LandaLia
-{
     public enum SdrDeviceType
     {
         None,
