@@ -74,14 +74,6 @@ public partial class MainWindow
         if (recorder == null || channel == null)
             return;
 
-        var pcm = new byte[samples.Length * 2];
-        for (var i = 0; i < samples.Length; i++)
-        {
-            var value = (short)Math.Clamp(samples[i] * 32767f, short.MinValue, short.MaxValue);
-            pcm[i * 2] = (byte)value;
-            pcm[i * 2 + 1] = (byte)(value >> 8);
-        }
-
-        recorder.ProcessAudioBlock(pcm, signalDetected, channel.FrequencyHz, channel.Name, channel.Modulation.ToString());
+        recorder.ProcessAudioBlock(RtlScannerRecording.ToPcm16(samples), signalDetected, channel.FrequencyHz, channel.Name, channel.Modulation.ToString());
     }
 }

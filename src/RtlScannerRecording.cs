@@ -30,6 +30,12 @@ internal sealed class RtlScannerRecording : IDisposable
         if (channel == null)
             return;
 
+        _recorder.ProcessAudioBlock(ToPcm16(samples), signalDetected, channel.FrequencyHz, channel.Name, channel.Modulation.ToString());
+    }
+
+    /// <summary>The scanners' float audio as the 16-bit little-endian PCM the recorders take.</summary>
+    internal static byte[] ToPcm16(float[] samples)
+    {
         var pcm = new byte[samples.Length * 2];
         for (var i = 0; i < samples.Length; i++)
         {
@@ -38,7 +44,7 @@ internal sealed class RtlScannerRecording : IDisposable
             pcm[i * 2 + 1] = (byte)(value >> 8);
         }
 
-        _recorder.ProcessAudioBlock(pcm, signalDetected, channel.FrequencyHz, channel.Name, channel.Modulation.ToString());
+        return pcm;
     }
 
     public void Dispose()
