@@ -665,7 +665,6 @@ namespace LandaLia
             string? temporaryFilePath = _currentTemporaryFilePath;
             string? finalFilePath = _currentFinalFilePath;
 
-            DateTime startedUtc = _recordingStartedUtc;
             long writtenPcmBytes = _writtenPcmBytes;
 
             _isRecording = false;

@@ -578,7 +578,6 @@ namespace LandaLia
 
             string? temporaryFilePath = _currentTemporaryFilePath;
             string? finalFilePath = _currentFinalFilePath;
-            DateTime startedUtc = _recordingStartedUtc;
             long writtenPcmBytes = _writtenPcmBytes;
 
             // Cleared before ffmpeg is shut down, so a write that arrives during the long
