@@ -33,7 +33,7 @@ internal sealed class RtlScannerInsights : IDisposable
     private readonly ObservableCollection<SignalMapRow> _signalMap = new();
     private readonly ObservableCollection<RecordingRow> _recordings = new();
     private readonly ObservableCollection<ChannelIntelligenceRow> _intelligence = new();
-    private readonly Dictionary<uint, ActivityRow> _active = new();
+    private readonly Dictionary<Guid, ActivityRow> _active = new();
     private readonly Dictionary<string, OptionalRadioView> _optionalViews = new();
     private readonly SpectrumCanvas _spectrum = new();
     private readonly HeatmapCanvas _heatmap = new();
@@ -420,7 +420,7 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
                 _recentDetections[e.Channel.FrequencyHz] = detections = new Queue<DateTime>();
             detections.Enqueue(DateTime.UtcNow);
             while (detections.Count > 0 && DateTime.UtcNow - detections.Peek() > TimeSpan.FromMinutes(2)) detections.Dequeue();
-            _active[e.Channel.FrequencyHz] = row;
+            _active[e.Channel.Id] = row;
             _activity.Insert(0, row);
             while (_activity.Count > 1000) _activity.RemoveAt(_activity.Count - 1);
             if (IsViewActive("SIGNAL MAP")) UpdateMap(row);
@@ -432,7 +432,9 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
     private void Scanner_SignalLost(object? sender, RtlSdrMemoryScanner.MemoryChannelEventArgs e) =>
         Application.Current.Dispatcher.BeginInvoke(() =>
         {
-            if (_active.Remove(e.Channel.FrequencyHz, out var row))
+            // The row is found by the memory's Id: after a peak retune, SignalLost carries the
+            // peak frequency of a copy that keeps the Id.
+            if (_active.Remove(e.Channel.Id, out var row))
             {
                 row.EndedAt = DateTime.Now;
                 row.MaxSignalDb = Math.Max(row.MaxSignalDb, _lastLevel);
@@ -443,7 +445,7 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
                 if (IsViewActive("SCAN HEATMAP")) _heatmap.InvalidateVisual();
             }
 
-            if (_activeSignalFrequency == e.Channel.FrequencyHz)
+            if (_activeSignalFrequency == (row?.FrequencyHz ?? e.Channel.FrequencyHz))
             {
                 _activeSignalFrequency = 0;
                 _activeSignalSamples.Clear();
@@ -460,7 +462,7 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
 
         bool rapid = _recentDetections.TryGetValue(_activeSignalFrequency, out var detections) && detections.Count >= 12;
         bool continuous = false;
-        if (_active.TryGetValue(_activeSignalFrequency, out var row) && DateTime.Now - row.StartedAt >= TimeSpan.FromSeconds(20) && _activeSignalSamples.Count >= 20)
+        if (_active.TryGetValue(channel.Id, out var row) && DateTime.Now - row.StartedAt >= TimeSpan.FromSeconds(20) && _activeSignalSamples.Count >= 20)
         {
             double average = _activeSignalSamples.Average();
             double deviation = Math.Sqrt(_activeSignalSamples.Average(value => Math.Pow(value - average, 2)));

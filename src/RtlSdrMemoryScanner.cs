@@ -330,6 +330,9 @@ public sealed class RtlSdrMemoryScanner : IDisposable
     private DateTime _latestSpectrumPeakUtc = DateTime.MinValue;
     private DateTime _peakCandidateSinceUtc = DateTime.MinValue;
     private int _resumeFromNearestChannelIndex = -1;
+    // The channel whose SignalDetected still waits for its SignalLost. The manual steps clear
+    // `_squelchOpen` from the caller's thread, so leaving a channel checks this instead.
+    private MemoryChannel _signalChannel;
 
     public RtlSdrMemoryScanner()
     {
@@ -1534,9 +1537,9 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 }
 
                 // After leaving a channel, the next index is chosen here. A manual step moves one
-                // memory and stays in Hold while held. Otherwise scanning continues from the memory
-                // nearest an auto-peak frequency if one was recorded, or else from the next
-                // enabled memory.
+                // memory and stays in Hold while held. Otherwise scanning continues with the memory
+                // after the one nearest an auto-peak frequency if one was recorded, or else with
+                // the next enabled memory.
                 lock (_stateLock)
                 {
                     if (manualStep != 0)
@@ -1554,15 +1557,9 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                     }
                     else if (!_manualHold)
                     {
-                        if (_resumeFromNearestChannelIndex >= 0)
-                        {
-                            _currentIndex = _resumeFromNearestChannelIndex;
-                            _resumeFromNearestChannelIndex = -1;
-                        }
-                        else
-                        {
-                            _currentIndex = GetNextEnabledChannelIndex(_currentIndex);
-                        }
+                        _currentIndex = GetNextEnabledChannelIndex(
+                            _resumeFromNearestChannelIndex >= 0 ? _resumeFromNearestChannelIndex : _currentIndex);
+                        _resumeFromNearestChannelIndex = -1;
 
                         _autoPeakTuned = false;
                         _autoPeakFrequencyHz = 0;
@@ -1632,6 +1629,12 @@ public sealed class RtlSdrMemoryScanner : IDisposable
         if (_device == null)
         {
             return;
+        }
+
+        // A signal still open on the channel being left is closed first.
+        if (_signalChannel != null)
+        {
+            CloseSquelch(_signalChannel);
         }
 
         // The order matters. Digital state is reset before retuning, the USB buffer is flushed
@@ -1742,6 +1745,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
             _squelchOpen = true;
             _lastSignalUtc = DateTime.UtcNow;
             _state = _manualHold ? ScannerState.Hold : ScannerState.Receiving;
+            _signalChannel = channel;
         }
 
         SignalDetected?.Invoke(this, new MemoryChannelEventArgs(channel.Clone()));
@@ -1754,6 +1758,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
             _squelchOpen = false;
             _signalCandidateSinceUtc = DateTime.MinValue;
             _state = _manualHold ? ScannerState.Hold : ScannerState.Scanning;
+            _signalChannel = null;
         }
 
         SignalLost?.Invoke(this, new MemoryChannelEventArgs(channel.Clone()));
@@ -2106,8 +2111,8 @@ public sealed class RtlSdrMemoryScanner : IDisposable
             return false;
         }
 
-        // The nearest memory to the original frequency is recorded so scanning resumes from it,
-        // not from whatever index the auto-peak copy follows.
+        // The nearest memory to the original frequency is recorded so scanning resumes after it,
+        // not after whatever index the auto-peak copy follows.
         var nearestIndex = GetNearestEnabledChannelIndex(currentChannel.FrequencyHz);
 
         tunedChannel = currentChannel.Clone();
@@ -2456,6 +2461,12 @@ public sealed class RtlSdrMemoryScanner : IDisposable
 
     private void CleanupAfterStop()
     {
+        // A signal still open when scanning stops ends with it.
+        if (_signalChannel != null)
+        {
+            CloseSquelch(_signalChannel);
+        }
+
         // Digital state is reset first so no queued decoded audio is written to a disposed output.
         ResetDigitalSignal();
 

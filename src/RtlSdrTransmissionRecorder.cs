@@ -537,7 +537,7 @@ namespace LandaLia
             }
         }
 
-        private void ScheduleDelayedStopLocked()
+        private void ScheduleDelayedStopLocked(TimeSpan? delay = null)
         {
             if (_stopDelayCancellation is not null)
             {
@@ -554,7 +554,7 @@ namespace LandaLia
             {
                 try
                 {
-                    await Task.Delay(StopDelay, cancellation.Token);
+                    await Task.Delay(delay ?? StopDelay, cancellation.Token);
 
                     lock (_syncRoot)
                     {
@@ -581,8 +581,8 @@ namespace LandaLia
                         else if (_isRecording)
                         {
                             // The timer can fire a few milliseconds early; a stop that finds the
-                            // silence just short waits one more delay instead of being lost.
-                            ScheduleDelayedStopLocked();
+                            // silence just short waits the rest of the delay instead of being lost.
+                            ScheduleDelayedStopLocked(StopDelay - silence);
                         }
                     }
                 }

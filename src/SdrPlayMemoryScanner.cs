@@ -55,6 +55,8 @@ namespace LandaLia
         private double _level = -120;
         private double _noise = -120;
         private bool _squelchOpen;
+        // The channel that the open squelch's SignalDetected carried.
+        private MemoryChannel? _signalChannel;
         private DateTime _candidateUtc = DateTime.MinValue;
         private DateTime _lastSignalUtc = DateTime.MinValue;
         private readonly SdrPlayDemodulator _demodulator = new();
@@ -783,6 +785,7 @@ namespace LandaLia
                             if (!_squelchOpen)
                             {
                                 _squelchOpen = true;
+                                _signalChannel = channel;
                                 _lastSignalUtc = DateTime.UtcNow;
 
                                 State = _hold
@@ -893,15 +896,12 @@ namespace LandaLia
                     {
                         lock (_sync)
                         {
-                            if (_resumeFromNearestChannelIndex >= 0)
-                            {
-                                _index = _resumeFromNearestChannelIndex;
-                                _resumeFromNearestChannelIndex = -1;
-                            }
-                            else
-                            {
-                                _index = NextIndex(_index);
-                            }
+                            // After a peak retune the scan goes on after the memory nearest
+                            // the peak.
+                            _index = NextIndex(_resumeFromNearestChannelIndex >= 0
+                                ? _resumeFromNearestChannelIndex
+                                : _index);
+                            _resumeFromNearestChannelIndex = -1;
 
                             _autoPeakTuned = false;
                             _autoPeakFrequencyHz = 0;
@@ -1175,7 +1175,7 @@ namespace LandaLia
             }
 
             // The nearest enabled channel is recorded so that, after the peak dwell ends, the bank
-            // scan resumes from there instead of from _index.
+            // scan resumes after it instead of after _index.
             int nearestChannelIndex =
                 GetNearestEnabledChannelIndex(peakFrequencyHz);
 
@@ -1219,7 +1219,7 @@ namespace LandaLia
             RaiseStatus(
                 "Automatic peak tuning: " +
                 $"{peakFrequencyHz / 1e6:F6} MHz. " +
-                "Scanning will resume from the nearest memory channel.");
+                "Scanning will resume after the nearest memory channel.");
 
             Wait(
                 Options.TunerSettleMilliseconds,
@@ -2054,6 +2054,13 @@ namespace LandaLia
 
         private void ResetDsp()
         {
+            // Leaving or retuning a channel with the squelch open (a step, a memory edit, a peak
+            // retune, STOP) ends its signal.
+            if (_squelchOpen)
+            {
+                SignalLost?.Invoke(this, new ChannelEventArgs(_signalChannel!.Clone()));
+            }
+
             _demodulator.Reset();
             _audioDenoiser.Reset();
             _sideband.Reset();

@@ -36,7 +36,7 @@ internal sealed class SdrPlayScannerInsights : IDisposable
     private readonly ObservableCollection<ActivityRow> _activity = new();
     private readonly ObservableCollection<SignalMapRow> _signalMap = new();
     private readonly ObservableCollection<RecordingRow> _recordings = new();
-    private readonly Dictionary<uint, ActivityRow> _active = new();
+    private readonly Dictionary<Guid, ActivityRow> _active = new();
     private readonly Dictionary<string, OptionalRadioView> _optionalViews = new();
     private readonly SdrPlaySpectrumCanvas _spectrum = new();
     private readonly ObservableCollection<ChannelIntelligenceRow> _intelligence = new();
@@ -348,7 +348,7 @@ private TabItem NewTab(string header, UIElement content, Style style)
             if(!_recentDetections.TryGetValue(e.Channel.FrequencyHz,out var recent)) _recentDetections[e.Channel.FrequencyHz]=recent=new Queue<DateTime>();
             recent.Enqueue(DateTime.UtcNow);
             while(recent.Count>0&&DateTime.UtcNow-recent.Peek()>TimeSpan.FromMinutes(2)) recent.Dequeue();
-            _active[e.Channel.FrequencyHz] = row;
+            _active[e.Channel.Id] = row;
             _activity.Insert(0, row);
             while (_activity.Count > 1000) _activity.RemoveAt(_activity.Count - 1);
             if (IsViewActive("SIGNAL MAP")) UpdateMap(row);
@@ -360,7 +360,9 @@ private TabItem NewTab(string header, UIElement content, Style style)
     private void Scanner_SignalLost(object sender, SdrPlayFeatureScanner.MemoryChannelEventArgs e) =>
         Application.Current.Dispatcher.BeginInvoke(new Action(() =>
         {
-            if (_active.Remove(e.Channel.FrequencyHz, out var row))
+            // The row is found by the memory's Id: after a peak retune, SignalLost carries the
+            // peak frequency of a copy that keeps the Id.
+            if (_active.Remove(e.Channel.Id, out var row))
             {
                 row.EndedAt = DateTime.Now; row.MaxSignalDb = Math.Max(row.MaxSignalDb, _lastLevel);
                 if(_activityGrid?.IsVisible==true) _activityGrid.Items.Refresh();
@@ -369,7 +371,7 @@ private TabItem NewTab(string header, UIElement content, Style style)
                 RebuildIntelligence();
                 if(IsViewActive("SCAN HEATMAP")) _heatmap.InvalidateVisual();
             }
-            if(_activeSignalFrequency==e.Channel.FrequencyHz){_activeSignalFrequency=0;_activeSignalSamples.Clear();}
+            if(_activeSignalFrequency==(row?.FrequencyHz??e.Channel.FrequencyHz)){_activeSignalFrequency=0;_activeSignalSamples.Clear();}
         }));
 
 
@@ -380,7 +382,7 @@ private TabItem NewTab(string header, UIElement content, Style style)
         if(current==null||current.FrequencyHz!=_activeSignalFrequency) return;
         bool repeated=_recentDetections.TryGetValue(_activeSignalFrequency,out var recent)&&recent.Count>=12;
         bool wideband=false;
-        if(_active.TryGetValue(_activeSignalFrequency,out var row)
+        if(_active.TryGetValue(current.Id,out var row)
            &&DateTime.Now-row.StartedAt>=TimeSpan.FromSeconds(20)
            &&_activeSignalSamples.Count>=20)
         {

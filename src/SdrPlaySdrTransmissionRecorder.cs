@@ -466,7 +466,7 @@ namespace LandaLia
             }
         }
 
-        private void ScheduleDelayedStopLocked()
+        private void ScheduleDelayedStopLocked(TimeSpan? delay = null)
         {
             // At most one pending stop at a time; further silent blocks do not restart the delay,
             // so the countdown runs from the first silent block after the signal.
@@ -485,7 +485,7 @@ namespace LandaLia
             {
                 try
                 {
-                    await Task.Delay(StopDelay, cancellation.Token);
+                    await Task.Delay(delay ?? StopDelay, cancellation.Token);
 
                     lock (_syncRoot)
                     {
@@ -515,8 +515,8 @@ namespace LandaLia
                         else if (_isRecording)
                         {
                             // The timer can fire a few milliseconds early; a stop that finds the
-                            // silence just short waits one more delay instead of being lost.
-                            ScheduleDelayedStopLocked();
+                            // silence just short waits the rest of the delay instead of being lost.
+                            ScheduleDelayedStopLocked(StopDelay - silenceDuration);
                         }
                     }
                 }

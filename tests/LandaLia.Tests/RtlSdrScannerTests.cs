@@ -136,6 +136,48 @@ public sealed class RtlSdrScannerTests : IDisposable
     }
 
     [Fact]
+    public async Task StopWhileReceivingFinishesTheRecording()
+    {
+        var recorder = new RtlSdrTransmissionRecorder
+        {
+            FfmpegPath = "/usr/bin/ffmpeg",
+            RecordingsDirectory = Path.Combine(TestEnvironment.Root, "rtl-stopped-recordings")
+        };
+        var stopped = new BlockingCollection<TransmissionRecordingStoppedEventArgs>();
+        recorder.RecordingStopped += (_, e) => stopped.Add(e);
+        using var recording = new RtlScannerRecording(_scanner, recorder);
+        var busy = Memory("Busy", Busy);
+        _scanner.SetChannels([busy]);
+        Signal(Busy);
+
+        await _scanner.StartAsync();
+        Take("detected");
+        await Task.Delay(1000);
+        await _scanner.StopAsync();
+        Assert.Equal(busy.Id, Take("lost").Id);
+        Assert.True(stopped.TryTake(out var finished, 10_000));
+        Assert.True(finished.FileWasSaved);
+        Assert.Empty(Directory.GetFiles(recorder.RecordingsDirectory, "*.recording", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task PauseAfterAPeakRetuneMovesOnToTheNextMemory()
+    {
+        var busy = Memory("Busy", Busy);
+        busy.ScanPauseSeconds = 2;
+        _scanner.SetChannels([Memory("A", 144_800_000), busy, Memory("C", 146_520_000)]);
+        Signal(Busy);
+
+        await _scanner.StartAsync();
+        Take("detected");
+        var tuned = new List<string>();
+        do tuned.Add(Take("channel").Name); while (tuned[^1].StartsWith("AUTO PEAK"));
+
+        Assert.Contains(tuned, name => name.StartsWith("AUTO PEAK"));
+        Assert.Equal("C", tuned[^1]);
+    }
+
+    [Fact]
     public async Task DStarMemoryIsDecodedThroughDsdNeo()
     {
         var tools = Directory.CreateDirectory(Path.Combine(
