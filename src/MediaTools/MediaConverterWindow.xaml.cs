@@ -552,6 +552,7 @@ namespace LandaLia.MediaTools
                     break;
 
                 case ".avi":
+                case ".mpeg":
                     SelectComboBoxByTag(VideoCodecComboBox, "H264");
                     SelectComboBoxByTag(AudioCodecComboBox, "Mp3");
                     break;
@@ -566,6 +567,7 @@ namespace LandaLia.MediaTools
                     break;
 
                 case ".wav":
+                case ".aiff":
                     SelectComboBoxByTag(AudioCodecComboBox, "Pcm16");
                     break;
 
@@ -579,6 +581,7 @@ namespace LandaLia.MediaTools
                     break;
 
                 case ".ogg":
+                case ".ogv":
                     SelectComboBoxByTag(AudioCodecComboBox, "Vorbis");
                     break;
 

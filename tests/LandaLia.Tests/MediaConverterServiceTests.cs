@@ -84,6 +84,24 @@ public class MediaConverterServiceTests : IClassFixture<MediaFixture>
     }
 
     [Fact]
+    public async Task ConvertVideoWritesOggAsTheora()
+    {
+        string output = Output("converted.ogv");
+
+        // The window's options for .ogv: its video codec stays H.264, the audio becomes Vorbis.
+        await _service.ConvertVideoAsync(_media.Video, output, new VideoConversionOptions
+        {
+            VideoCodec = VideoCodec.H264, AudioCodec = AudioCodec.Vorbis, Quality = 22, Preset = VideoPreset.Medium,
+            AudioBitrateKbps = 192, AudioChannels = 2, AudioSampleRate = 44100,
+            KeepAspectRatio = true, FastStart = true, PixelFormat = "yuv420p"
+        });
+
+        MediaFileInfo info = await Probe(output);
+        Assert.Equal(("theora", "vorbis"), (info.VideoStream!.Codec, info.AudioStream!.Codec));
+        AssertDuration(2, info);
+    }
+
+    [Fact]
     public async Task ConvertAudioExtractsOnlyTheAudio()
     {
         string output = Output("extracted.mp3");
