@@ -40,6 +40,7 @@ public partial class MainWindow
     private void AttachRtlStreaming()
     {
         _rtlStreaming.ScannerUserName = _settings.InternetScannerUserName;
+        _rtlStreaming.ScannerDirectoryBaseUrl = _settings.InternetScannerDirectoryUrl;
         _rtlStreaming.AttachScanner(_rtl);
         _rtlStreaming.RemoteCommandReceived += RtlStreaming_RemoteCommandReceived;
         _rtlStreaming.RemoteReceiverSettingsReceived += RtlStreaming_RemoteReceiverSettingsReceived;

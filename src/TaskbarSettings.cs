@@ -81,6 +81,7 @@ namespace LandaLia
         public bool RecordRtlTransmissionsToMp3 { get; set; } = false;
 
         public string InternetScannerUserName { get; set; } = "";
+        public string InternetScannerDirectoryUrl { get; set; } = "https://scanner-directory.example";
 
         public bool EnableDxCluster { get; set; } = true;
         public int DxClusterMaximumSpots { get; set; } = 5;
