@@ -111,6 +111,7 @@ namespace LandaLia
                             }
                         }
 
+                        var itemToken = progressWindow.CancellationToken;
                         // Each item runs through RunFtpTransferItemAsync; a false result means the
                         // item was not moved and adds nothing to completedWork.
                         var moved = await RunFtpTransferItemAsync(progressWindow, async token =>
@@ -142,6 +143,9 @@ namespace LandaLia
                             // A failed item is skipped and the loop goes on; the loop stops only
                             // if the user also asked to cancel.
                             if (progressWindow.CancelRequested) break;
+                            // A skipped upload leaves the control connection out of step, so the
+                            // next item goes over a fresh one.
+                            if (itemToken.IsCancellationRequested) { await ftp.Disconnect(); await ftp.Connect(); }
                             continue;
                         }
 

@@ -128,6 +128,7 @@ namespace LandaLia
                         }
                     }
 
+                    CancellationToken itemToken = progressWindow.CancellationToken;
                     // Uploads overwrite because the conflict was already resolved above;
                     // createRemoteDir is false since remoteDir is the directory being listed.
                     bool transferred = await RunFtpTransferItemAsync(progressWindow, async token =>
@@ -150,6 +151,13 @@ namespace LandaLia
                     {
                         if (progressWindow.CancelRequested)
                             break;
+                        // A skipped upload leaves the control connection out of step, so the next
+                        // item goes over a fresh one.
+                        if (itemToken.IsCancellationRequested)
+                        {
+                            await ftp.Disconnect();
+                            await ftp.Connect();
+                        }
                         continue;
                     }
 
