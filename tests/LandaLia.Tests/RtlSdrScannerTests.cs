@@ -102,7 +102,7 @@ public sealed class RtlSdrScannerTests : IDisposable
     }
 
     [Fact]
-    public async Task TransmissionIsRecordedToMp3AndTooShortOneDeleted()
+    public async Task TransmissionIsRecordedToMp3TooShortOneDeletedAndOneCutByStopFinished()
     {
         var recorder = new RtlSdrTransmissionRecorder
         {
@@ -112,7 +112,8 @@ public sealed class RtlSdrScannerTests : IDisposable
         var stopped = new BlockingCollection<TransmissionRecordingStoppedEventArgs>();
         recorder.RecordingStopped += (_, e) => stopped.Add(e);
         using var recording = new RtlScannerRecording(_scanner, recorder);
-        _scanner.SetChannels([Memory("Busy", Busy)]);
+        var busy = Memory("Busy", Busy);
+        _scanner.SetChannels([busy]);
         Signal(Busy);
 
         await _scanner.StartAsync();
@@ -133,24 +134,9 @@ public sealed class RtlSdrScannerTests : IDisposable
         Assert.True(stopped.TryTake(out var tooShort, 10_000));
         Assert.True(tooShort.FileWasDeletedAsTooShort);
         Assert.False(File.Exists(tooShort.FilePath));
-    }
 
-    [Fact]
-    public async Task StopWhileReceivingFinishesTheRecording()
-    {
-        var recorder = new RtlSdrTransmissionRecorder
-        {
-            FfmpegPath = "/usr/bin/ffmpeg",
-            RecordingsDirectory = Path.Combine(TestEnvironment.Root, "rtl-stopped-recordings")
-        };
-        var stopped = new BlockingCollection<TransmissionRecordingStoppedEventArgs>();
-        recorder.RecordingStopped += (_, e) => stopped.Add(e);
-        using var recording = new RtlScannerRecording(_scanner, recorder);
-        var busy = Memory("Busy", Busy);
-        _scanner.SetChannels([busy]);
+        // A transmission still on when the scanner stops is finished and kept.
         Signal(Busy);
-
-        await _scanner.StartAsync();
         Take("detected");
         await Task.Delay(1000);
         await _scanner.StopAsync();
