@@ -197,8 +197,9 @@ namespace LandaLia
                     }
 
                     // The in-memory item is kept in step with the disk, so the name and path stay
-                    // correct until the panel reloads.
-                    if (finalName != item.Name)
+                    // correct until the panel reloads. An empty name renamed nothing, so the item
+                    // keeps its name.
+                    if (targetFullPath != originalPath)
                     {
                         item.Name = finalName;
                         item.FullPath = targetFullPath;
