@@ -675,8 +675,6 @@ namespace LandaLia
         {
             // We allow blank Search For box if filters (like type, size, date) are set!
             _searchCts?.Cancel();
-            _searchCts = new CancellationTokenSource();
-            var token = _searchCts.Token;
 
             string text = searchBox.Text.ToLower().Trim();
             string extFilter = extBox.Text.Trim().ToLower();
@@ -698,6 +696,11 @@ namespace LandaLia
             // With no name and no filter, nothing happens and the old results are left in place.
             if (string.IsNullOrWhiteSpace(text) && !allowEmptyName)
                 return;
+
+            // Each search that passes the checks above gets its own source, so a search that a newer
+            // one replaced can tell that it is no longer the current one.
+            _searchCts = new CancellationTokenSource();
+            var token = _searchCts.Token;
 
             // The results are cleared only after the inputs have passed the checks above.
             results.Clear();
@@ -740,11 +743,11 @@ namespace LandaLia
                             {
                                 fi = new FileInfo(path);
                                 if (cFrom.HasValue && fi.CreationTime < cFrom.Value) continue;
-                                // SelectedDate has no time of day, so the upper bound is midnight
-                                // at the start of the chosen day.
-                                if (cTo.HasValue && fi.CreationTime > cTo.Value) continue;
+                                // SelectedDate has no time of day, so the upper bound compares
+                                // days and takes in the whole chosen day.
+                                if (cTo.HasValue && fi.CreationTime.Date > cTo.Value) continue;
                                 if (mFrom.HasValue && fi.LastWriteTime < mFrom.Value) continue;
-                                if (mTo.HasValue && fi.LastWriteTime > mTo.Value) continue;
+                                if (mTo.HasValue && fi.LastWriteTime.Date > mTo.Value) continue;
                                 if (sizeMin.HasValue && fi.Length < sizeMin.Value) continue;
                                 if (sizeMax.HasValue && fi.Length > sizeMax.Value) continue;
                             }
@@ -777,8 +780,10 @@ namespace LandaLia
                                 : new SearchResult { Name = name, Path = path, Icon = "📄", IsDirectory = false, Created = fi!.CreationTime.ToString("yyyy-MM-dd HH:mm"), Modified = fi.LastWriteTime.ToString("yyyy-MM-dd HH:mm"), Size = fi.Length };
 
                             // The result is added through the dispatcher, because the collection
-                            // is bound to the grid and must change on the UI thread.
-                            Dispatcher.BeginInvoke(() => results.Add(item));
+                            // is bound to the grid and must change on the UI thread. A search that
+                            // was canceled or replaced adds nothing more, so its queued results
+                            // never mix into a newer search's list.
+                            Dispatcher.BeginInvoke(() => { if (!token.IsCancellationRequested) results.Add(item); });
                         }
                         catch { }
                     }
@@ -786,16 +791,26 @@ namespace LandaLia
             }
             catch (OperationCanceledException)
             {
-                statusText.Text = "Canceled.";
+                // A search that a newer one replaced leaves the status and buttons to that one.
+                if (_searchCts.Token == token)
+                    statusText.Text = "Canceled.";
+            }
+            catch (Exception ex)
+            {
+                // A base folder that is gone, for example, ends the search with the error.
+                MessageBox.Show("Search failed: " + ex.Message);
             }
             finally
             {
                 sw.Stop();
-                cancelBtn.IsEnabled = false;
-                searchBtn.IsEnabled = true;
-                // A canceled search keeps its "Canceled." text instead of the totals.
-                if (!token.IsCancellationRequested)
-                    statusText.Text = $"Finished: {results.Count} results, {sw.ElapsedMilliseconds} ms";
+                if (_searchCts.Token == token)
+                {
+                    cancelBtn.IsEnabled = false;
+                    searchBtn.IsEnabled = true;
+                    // A canceled search keeps its "Canceled." text instead of the totals.
+                    if (!token.IsCancellationRequested)
+                        statusText.Text = $"Finished: {results.Count} results, {sw.ElapsedMilliseconds} ms";
+                }
             }
         }
     }
