@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using System.Windows;
@@ -11,7 +12,10 @@ namespace LandaLia
         {
             InitializeComponent();
             Title = "F3 Viewer — " + Path.GetFileName(filePath);
-            LoadFile(filePath);
+            // A file that is gone, or that another program holds open without sharing, shows the
+            // error in the viewer.
+            try { LoadFile(filePath); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ViewerBox.Text = ex.Message; }
         }
 
         private void LoadFile(string path)
@@ -23,14 +27,17 @@ namespace LandaLia
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var sr = new StreamReader(fs))
             {
-                string? line;
+                // Read in blocks, not lines, so a file with few or no line breaks is capped too.
+                var block = new char[64 * 1024];
+                int read;
                 int lines = 0;
-                while ((line = sr.ReadLine()) != null)
+                while ((read = sr.Read(block, 0, block.Length)) > 0)
                 {
-                    sb.AppendLine(line);
-                    lines++;
-                    // The check runs after appending, so 200,001 lines are kept before the marker.
-                    if (lines > 200_000) { sb.AppendLine("\n--- FILE TOO LARGE, VIEW TRUNCATED ---"); break; }
+                    sb.Append(block, 0, read);
+                    lines += block.AsSpan(0, read).Count('\n');
+                    // The checks run after appending a block, so up to one block more than 200,000
+                    // lines or 16M characters is kept before the marker.
+                    if (lines > 200_000 || sb.Length > 16 * 1024 * 1024) { sb.AppendLine("\n--- FILE TOO LARGE, VIEW TRUNCATED ---"); break; }
                 }
                 ViewerBox.Text = sb.ToString();
                 ViewerBox.ScrollToHome();
