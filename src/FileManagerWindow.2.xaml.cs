@@ -28,9 +28,9 @@ namespace LandaLia
             foreach (var item in selected)
                 item.SizeBytes_panel = await Task.Run(() => GetLocalTransferSize(item));
 
-            // Max(1, …) keeps the percentage division below from dividing by zero when every
-            // selected item is empty.
-            var totalWork = Math.Max(1L, selected.Sum(item => Math.Max(0L, item.SizeBytes_panel)));
+            // Each item counts as at least one unit, as in the loop below, so the work done never
+            // passes the total; Max(1, …) keeps the percentage division from dividing by zero.
+            var totalWork = Math.Max(1L, selected.Sum(item => Math.Max(1L, item.SizeBytes_panel)));
             // At most seven names are listed in the confirmation; the rest are summed into one
             // extra line.
             var names = selected.Take(7).Select(item => item.Name).ToList();
@@ -79,8 +79,8 @@ namespace LandaLia
                         if (progressWindow.CancelRequested) break;
 
                         // Each item counts as at least one unit of work, so empty files and
-                        // folders still advance the bar. With sizes 0 and 500, totalWork is 500
-                        // but the two items add 1 and 500.
+                        // folders still advance the bar. With sizes 0 and 500, totalWork is 501
+                        // and the two items add 1 and 500.
                         var itemSize = Math.Max(1L, item.SizeBytes_panel);
                         progressWindow.UpdateUI(item.Name, 0, itemSize, 0, completedWork, totalWork, (int)(completedWork * 100 / totalWork));
                         var remotePath = CombineFtpPath(remoteDirectory, item.Name);

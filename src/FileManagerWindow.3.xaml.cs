@@ -33,9 +33,9 @@ namespace LandaLia
             foreach (FileItem item in source)
                 item.SizeBytes_panel = await Task.Run(() => GetLocalTransferSize(item));
 
-            // At least 1 so the percentage division never divides by zero, e.g. a selection of
-            // only empty files still gives totalWork 1.
-            long totalWork = Math.Max(1L, source.Sum(item => Math.Max(0L, item.SizeBytes_panel)));
+            // Each item counts as at least 1 unit, as in the loop below, so the work done never
+            // passes the total; e.g. a selection of three empty files gives totalWork 3.
+            long totalWork = Math.Max(1L, source.Sum(item => Math.Max(1L, item.SizeBytes_panel)));
             // The confirm dialog lists at most seven names; with ten items it shows seven plus "…
             // (+3 next)".
             List<string> names = source.Take(7).Select(item => item.Name).ToList();
