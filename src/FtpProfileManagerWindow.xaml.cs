@@ -98,10 +98,11 @@ namespace LandaLia
 
         private async void Test_Click(object sender, RoutedEventArgs e)
         {
-            // Tests what is on screen by saving it first; if validation fails the selected name
-            // from an earlier load or save may still be tested.
+            // Tests what is on screen by saving it first; if validation fails nothing was saved,
+            // so nothing is tested and the validation message stays.
             Save_Click(sender, e);
-            if (string.IsNullOrWhiteSpace(SelectedProfileName)) return;
+            if (string.IsNullOrWhiteSpace(SelectedProfileName) || string.IsNullOrWhiteSpace(NameBox.Text) ||
+                string.IsNullOrWhiteSpace(HostBox.Text) || string.IsNullOrWhiteSpace(UserBox.Text)) return;
             StatusText.Text = "Testing connection...";
             try
             {
