@@ -213,8 +213,9 @@ namespace LandaLia
             {
                 // Release only when WaitAsync actually granted the slot. A refresh that returned
                 // early never took it, and releasing anyway would push the count past its maximum
-                // of 1.
-                if (lockTaken)
+                // of 1. Dispose does not wait for this refresh and disposes the lock, which then
+                // needs no release.
+                if (lockTaken && !_disposed)
                 {
                     _refreshLock.Release();
                 }

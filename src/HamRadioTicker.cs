@@ -95,7 +95,17 @@ namespace LandaLia
             _lifetimeCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
             ShowMessage("Ham Radio: downloading current propagation data...");
-            await RefreshAsync(_lifetimeCancellation.Token);
+            try
+            {
+                await RefreshAsync(_lifetimeCancellation.Token);
+            }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                // The caller cancelled the start: the ticker is left stopped, so a later
+                // StartAsync starts it again.
+                Stop();
+                throw;
+            }
 
             // StartAsync awaited the download, so Stop or Dispose may have run meanwhile. Starting
             // the timers here would then restart a stopped ticker.
@@ -220,10 +230,11 @@ namespace LandaLia
 
                 DataUpdated?.Invoke(this, snapshot);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 // Rethrown so that a cancellation is not reported as a download error, and the
-                // fallback message is not added for it.
+                // fallback message is not added for it. The client's timeout ends in the same
+                // exception without the token, so it is reported below as a download error.
                 throw;
             }
             catch (Exception ex)
@@ -241,7 +252,12 @@ namespace LandaLia
             }
             finally
             {
-                _refreshLock.Release();
+                // Dispose does not wait for this refresh and disposes the lock, which then needs
+                // no release.
+                if (!_disposed)
+                {
+                    _refreshLock.Release();
+                }
             }
         }
 
@@ -894,7 +910,8 @@ namespace LandaLia
             _messageTimer.Tick -= MessageTimer_Tick;
             _refreshTimer.Tick -= RefreshTimer_Tick;
 
-            // Dispose does not wait for a refresh in progress. It only cancels it through Stop.
+            // Dispose does not wait for a refresh in progress. It only cancels it through Stop,
+            // and that refresh leaves the disposed lock alone.
             _refreshLock.Dispose();
         }
     }
