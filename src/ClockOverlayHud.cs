@@ -27,7 +27,20 @@ namespace LandaLia
             {
                 InvalidateVisual();
             };
-            _tickTimer.Start();
+            // A running timer is held by the dispatcher, and this control with it, so it runs only
+            // while the clock is shown: hiding or closing its window, or taking it out of one,
+            // stops it, and showing it again starts it.
+            IsVisibleChanged += (_, e) =>
+            {
+                if ((bool)e.NewValue)
+                {
+                    _tickTimer.Start();
+                }
+                else
+                {
+                    _tickTimer.Stop();
+                }
+            };
         }
 
         protected override void OnRender(DrawingContext dc)

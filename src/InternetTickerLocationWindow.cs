@@ -36,6 +36,13 @@ namespace LandaLia
             SaveButton.IsEnabled = false;
             StatusText.Text = "Checking location…";
             var result = await _service.SetLocationAsync(LocationTextBox.Text);
+            // Cancel, Esc or Alt+F4 may have closed the window during the check; a closed
+            // window takes no DialogResult.
+            if (!IsVisible)
+            {
+                return;
+            }
+
             if (result.Item1)
             {
                 // Setting DialogResult closes a ShowDialog window and reports success; Cancel
