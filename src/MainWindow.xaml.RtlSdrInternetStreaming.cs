@@ -434,8 +434,9 @@ namespace LandaLia
                 {
                     // The delay comes first, so the first refresh happens 10 minutes after the
                     // initial registration, not right away. Cancelling during the wait throws
-                    // OperationCanceledException, which ends the loop.
-                    await Task.Delay(TimeSpan.FromMinutes(10), cancellationToken);
+                    // OperationCanceledException, which ends the loop. The loop goes on off the
+                    // starting thread, so a stop that blocks that thread can still wait for it.
+                    await Task.Delay(TimeSpan.FromMinutes(10), cancellationToken).ConfigureAwait(false);
 
                     RtlSdrInternetAudioStreamer streamer;
 
@@ -1023,9 +1024,10 @@ namespace LandaLia
 
             try
             {
-                // Blocks on the async stop so Dispose can finish synchronously. Errors are
-                // swallowed because Dispose must not throw.
-                StopAsync().GetAwaiter().GetResult();
+                // Blocks on the async stop so Dispose can finish synchronously. The stop runs on
+                // the thread pool, so its awaits never wait for a caller's thread that is blocked
+                // here. Errors are swallowed because Dispose must not throw.
+                Task.Run(StopAsync).GetAwaiter().GetResult();
             }
             catch
             {

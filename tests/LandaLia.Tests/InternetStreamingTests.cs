@@ -41,6 +41,24 @@ public class InternetStreamingTests
     }
 
     [Fact]
+    public async Task DisposeWhileStreamingReturnsOnAThreadThatWaitsForIt()
+    {
+        using var scanner = new RtlSdrMemoryScanner();
+        var controller = CreateController(scanner);
+        await controller.StartAsync(false);
+
+        var ui = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+            controller.Dispose();
+        }) { IsBackground = true };
+        ui.Start();
+
+        Assert.True(ui.Join(TimeSpan.FromSeconds(20)), "Dispose waits for its own thread.");
+        Assert.False(controller.IsRunning);
+    }
+
+    [Fact]
     public async Task PushedAudioAndScannerDetailsReachTheStreamAndThePage()
     {
         using var streamer = new RtlSdrInternetAudioStreamer { HttpPort = FreePort(), FfmpegPath = Ffmpeg, WriteSilenceWhenNoAudio = false };
@@ -108,6 +126,14 @@ public class InternetStreamingTests
         Assert.Equal(controller.InternetPlayerUrl, url);
         Assert.NotEqual(controller.LocalPlayerUrl, url);
         Assert.Contains("stream.m3u8", await Http.GetStringAsync(url));
+    }
+
+    /// <summary>The context of a UI thread blocked in a call: nothing posted to it runs.</summary>
+    private sealed class BlockedContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+        }
     }
 
     private static RtlSdrInternetStreamingController CreateController(RtlSdrMemoryScanner scanner)
