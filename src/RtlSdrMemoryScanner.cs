@@ -918,6 +918,13 @@ public sealed class RtlSdrMemoryScanner : IDisposable
             }
         }
 
+        // A scan loop that ended without StopAsync, on a fault, left its device and audio output
+        // open.
+        if (_scanTask?.IsCompleted == true)
+        {
+            CleanupAfterStop();
+        }
+
         lock (_stateLock)
         {
             var running = _scanTask;
@@ -1539,7 +1546,9 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 // After leaving a channel, the next index is chosen here. A manual step moves one
                 // memory and stays in Hold while held. Otherwise scanning continues with the memory
                 // after the one nearest an auto-peak frequency if one was recorded, or else with
-                // the next enabled memory.
+                // the next enabled memory. The channel lock, which the index search takes, is
+                // taken before the state lock, the same order CurrentChannel uses.
+                lock (_channelLock)
                 lock (_stateLock)
                 {
                     if (manualStep != 0)

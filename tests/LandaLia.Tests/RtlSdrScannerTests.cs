@@ -56,6 +56,22 @@ public sealed class RtlSdrScannerTests : IDisposable
     }
 
     [Fact]
+    public async Task ScanGoesOnWhileTheCurrentChannelIsRead()
+    {
+        _scanner.SetChannels([Memory("A", 144_000_000), Memory("B", 145_000_000)]);
+        _scanner.Options.ChannelDwellMilliseconds = 1;
+        using var reading = new CancellationTokenSource();
+        var reader = new Thread(() => { while (!reading.IsCancellationRequested) _ = _scanner.CurrentChannel; }) { IsBackground = true };
+        reader.Start();
+
+        await _scanner.StartAsync();
+        for (var i = 0; i < 100; i++)
+            Take("channel");
+        reading.Cancel();
+        Assert.True(reader.Join(5000));
+    }
+
+    [Fact]
     public async Task NextPreviousHoldAndResumeMoveOneMemoryAtATime()
     {
         _scanner.SetChannels([Memory("A", 144_000_000), Memory("B", 145_000_000), Memory("C", 146_000_000)]);
