@@ -240,7 +240,7 @@ private volatile double[] _latestSpectrum = Array.Empty<double>();
         var play = NeonButton("PLAY SELECTED");
         play.Click += (_, _) => OpenSelectedRecording();
         var folder = NeonButton("OPEN FOLDER");
-        folder.Click += (_, _) => OpenPath(RecordingsFolder);
+        folder.Click += (_, _) => { Directory.CreateDirectory(RecordingsFolder); OpenPath(RecordingsFolder); };
         var footer = new StackPanel { Orientation = Orientation.Horizontal };
         footer.Children.Add(play);
         footer.Children.Add(folder);
@@ -390,9 +390,13 @@ private volatile double[] _latestSpectrum = Array.Empty<double>();
         _lastLevel = e.LevelDb;
         if (e.SquelchOpen && _activeSignalFrequency != 0)
         {
-            _activeSignalSamples.Add(e.LevelDb);
-            if (_activeSignalSamples.Count > 240)
-                _activeSignalSamples.RemoveAt(0);
+            // Level events come on the scanner's thread, so the samples are locked wherever used.
+            lock (_activeSignalSamples)
+            {
+                _activeSignalSamples.Add(e.LevelDb);
+                if (_activeSignalSamples.Count > 240)
+                    _activeSignalSamples.RemoveAt(0);
+            }
         }
         if (!e.SquelchOpen && e.NoiseFloorDb is >= -120 and <= 0)
             _measuredNoiseFloor = (_measuredNoiseFloor * 0.85) + (e.NoiseFloorDb * 0.15);
@@ -415,7 +419,7 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
             };
             _activeSignalFrequency = e.Channel.FrequencyHz;
             _activeSignalIsPriority = e.Channel.Priority;
-            _activeSignalSamples.Clear();
+            lock (_activeSignalSamples) _activeSignalSamples.Clear();
             if (!_recentDetections.TryGetValue(e.Channel.FrequencyHz, out var detections))
                 _recentDetections[e.Channel.FrequencyHz] = detections = new Queue<DateTime>();
             detections.Enqueue(DateTime.UtcNow);
@@ -448,7 +452,7 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
             if (_activeSignalFrequency == (row?.FrequencyHz ?? e.Channel.FrequencyHz))
             {
                 _activeSignalFrequency = 0;
-                _activeSignalSamples.Clear();
+                lock (_activeSignalSamples) _activeSignalSamples.Clear();
             }
         });
 
@@ -464,9 +468,12 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
         bool continuous = false;
         if (_active.TryGetValue(channel.Id, out var row) && DateTime.Now - row.StartedAt >= TimeSpan.FromSeconds(20) && _activeSignalSamples.Count >= 20)
         {
-            double average = _activeSignalSamples.Average();
-            double deviation = Math.Sqrt(_activeSignalSamples.Average(value => Math.Pow(value - average, 2)));
-            continuous = deviation < 0.75;
+            lock (_activeSignalSamples)
+            {
+                double average = _activeSignalSamples.Average();
+                double deviation = Math.Sqrt(_activeSignalSamples.Average(value => Math.Pow(value - average, 2)));
+                continuous = deviation < 0.75;
+            }
         }
         if (!continuous && !rapid)
             return;
@@ -476,7 +483,7 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
             scanner.TemporarilySkipCurrentChannelUntil(DateTime.UtcNow.AddMinutes(10));
             detections?.Clear();
             _activeSignalFrequency = 0;
-            _activeSignalSamples.Clear();
+            lock (_activeSignalSamples) _activeSignalSamples.Clear();
         }
         catch { }
     }
@@ -663,6 +670,8 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
         _spectrumActive = false;
         _timer.Stop();
         Attach(null);
+        // A transmission still open ends here, so no row is saved without its end.
+        foreach (var row in _active.Values) row.EndedAt = DateTime.Now;
         SaveActivity();
         SaveSettings();
     }
@@ -703,7 +712,7 @@ public sealed class ChannelIntelligenceRow
         public string TypicalHours { get; set; } = "";
         public DateTime LastHeard { get; set; }
         public string FrequencyText => $"{FrequencyHz / 1_000_000.0:F6} MHz";
-        public string TotalTimeText => TimeSpan.FromSeconds(TotalSeconds).ToString(@"hh\:mm\:ss");
+        public string TotalTimeText => $@"{(int)TotalSeconds / 3600:00}:{TimeSpan.FromSeconds(TotalSeconds):mm\:ss}";
         public string AverageSignalText => $"{AverageSignalDb:F1} dBFS";
         public string MaximumSignalText => $"{MaximumSignalDb:F1} dBFS";
         public string LastHeardText => LastHeard.ToString("yyyy-MM-dd HH:mm:ss");
