@@ -154,9 +154,11 @@ internal sealed class RadioSpectrumFeed
         // The memory frequency must lie strictly inside the frame's span to become the centre.
         bool centered = PeakMemory.Enabled && memory > start && memory < start + binHz * (levels.Length - 1);
 
-        // Levels are cloned so the caller can reuse its buffer after publishing.
-        Volatile.Write(ref _latest, new Frame((double[])levels.Clone(), start, binHz, centered ? memory : centerHz,
+        // Levels are cloned so the caller can reuse its buffer after publishing. A frame stored
+        // while the display was being hidden is cleared again, so it never outlasts the clear.
+        Interlocked.Exchange(ref _latest, new Frame((double[])levels.Clone(), start, binHz, centered ? memory : centerHz,
             DateTime.UtcNow, centered));
+        if (!_displayActive) Volatile.Write(ref _latest, null);
     }
 }
 

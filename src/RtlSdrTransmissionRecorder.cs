@@ -842,6 +842,8 @@ namespace LandaLia
                     if (!_ffmpegProcess.HasExited)
                     {
                         _ffmpegProcess.Kill(entireProcessTree: true);
+                        // The file can be deleted only once ffmpeg has let it go.
+                        _ffmpegProcess.WaitForExit(1000);
                     }
                 }
                 catch
