@@ -289,7 +289,7 @@ namespace LandaLia
             public int EmptyListWaitMilliseconds { get; set; } = 500;
 
             internal ScannerOptions(SdrPlayMemoryScanner.ScannerOptions core) => _core = core;
-            public uint SampleRate { get => (uint)_core.SampleRate; set => _core.SampleRate = 2_000_000; }
+            public uint SampleRate { get => (uint)_core.SampleRate; set => _core.SampleRate = value; }
             public int FrequencyCorrectionPpm { get => (int)_core.FrequencyCorrectionPpm; set => _core.FrequencyCorrectionPpm = value; }
             /// <summary>
             /// The engine stores gain as a reduction of 59 dB minus the gain. The setter converts

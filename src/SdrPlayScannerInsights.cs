@@ -42,7 +42,9 @@ internal sealed class SdrPlayScannerInsights : IDisposable
     private readonly ObservableCollection<ChannelIntelligenceRow> _intelligence = new();
     private readonly SdrPlayHeatmapCanvas _heatmap = new();
     private readonly Dictionary<uint, Queue<DateTime>> _recentDetections = new();
+    // Filled on the scanner's thread and read on the UI thread, so it is used under its own lock.
     private readonly List<double> _activeSignalSamples = new();
+    private double _activeSignalPeak;
     private double _measuredNoiseFloor = -100.0;
     private volatile double[] _latestSpectrum = Array.Empty<double>();
     private CancellationTokenSource _recordingQuery;
@@ -323,10 +325,12 @@ private TabItem NewTab(string header, UIElement content, Style style)
     {
         _lastLevel = e.LevelDb;
         if (e.SquelchOpen && _activeSignalFrequency != 0)
-        {
-            _activeSignalSamples.Add(e.LevelDb);
-            if (_activeSignalSamples.Count > 240) _activeSignalSamples.RemoveAt(0);
-        }
+            lock (_activeSignalSamples)
+            {
+                _activeSignalSamples.Add(e.LevelDb);
+                if (_activeSignalSamples.Count > 240) _activeSignalSamples.RemoveAt(0);
+                _activeSignalPeak = Math.Max(_activeSignalPeak, e.LevelDb);
+            }
         if (!e.SquelchOpen && e.NoiseFloorDb is >= -120 and <= 0)
             _measuredNoiseFloor = _measuredNoiseFloor * 0.85 + e.NoiseFloorDb * 0.15;
     }
@@ -344,7 +348,7 @@ private TabItem NewTab(string header, UIElement content, Style style)
             var row = new ActivityRow { StartedAt = DateTime.Now, Channel = e.Channel.Name, FrequencyHz = e.Channel.FrequencyHz, MaxSignalDb = _lastLevel };
             _activeSignalFrequency=e.Channel.FrequencyHz;
             _activeSignalIsPriority=e.Channel.Priority;
-            _activeSignalSamples.Clear();
+            lock(_activeSignalSamples) { _activeSignalSamples.Clear(); _activeSignalPeak = _lastLevel; }
             if(!_recentDetections.TryGetValue(e.Channel.FrequencyHz,out var recent)) _recentDetections[e.Channel.FrequencyHz]=recent=new Queue<DateTime>();
             recent.Enqueue(DateTime.UtcNow);
             while(recent.Count>0&&DateTime.UtcNow-recent.Peek()>TimeSpan.FromMinutes(2)) recent.Dequeue();
@@ -364,14 +368,14 @@ private TabItem NewTab(string header, UIElement content, Style style)
             // peak frequency of a copy that keeps the Id.
             if (_active.Remove(e.Channel.Id, out var row))
             {
-                row.EndedAt = DateTime.Now; row.MaxSignalDb = Math.Max(row.MaxSignalDb, _lastLevel);
+                row.EndedAt = DateTime.Now; row.MaxSignalDb = Math.Max(row.MaxSignalDb, Math.Max(_lastLevel, _activeSignalPeak));
                 if(_activityGrid?.IsVisible==true) _activityGrid.Items.Refresh();
                 SaveActivity();
                 RebuildSignalMap();
                 RebuildIntelligence();
                 if(IsViewActive("SCAN HEATMAP")) _heatmap.InvalidateVisual();
             }
-            if(_activeSignalFrequency==(row?.FrequencyHz??e.Channel.FrequencyHz)){_activeSignalFrequency=0;_activeSignalSamples.Clear();}
+            if(_activeSignalFrequency==(row?.FrequencyHz??e.Channel.FrequencyHz)){_activeSignalFrequency=0;lock(_activeSignalSamples) _activeSignalSamples.Clear();}
         }));
 
 
@@ -382,21 +386,22 @@ private TabItem NewTab(string header, UIElement content, Style style)
         if(current==null||current.FrequencyHz!=_activeSignalFrequency) return;
         bool repeated=_recentDetections.TryGetValue(_activeSignalFrequency,out var recent)&&recent.Count>=12;
         bool wideband=false;
-        if(_active.TryGetValue(current.Id,out var row)
-           &&DateTime.Now-row.StartedAt>=TimeSpan.FromSeconds(20)
-           &&_activeSignalSamples.Count>=20)
-        {
-            double average=_activeSignalSamples.Average();
-            double deviation=Math.Sqrt(_activeSignalSamples.Average(value=>Math.Pow(value-average,2)));
-            wideband=deviation<0.75;
-        }
+        lock(_activeSignalSamples)
+            if(_active.TryGetValue(current.Id,out var row)
+               &&DateTime.Now-row.StartedAt>=TimeSpan.FromSeconds(20)
+               &&_activeSignalSamples.Count>=20)
+            {
+                double average=_activeSignalSamples.Average();
+                double deviation=Math.Sqrt(_activeSignalSamples.Average(value=>Math.Pow(value-average,2)));
+                wideband=deviation<0.75;
+            }
         if(!wideband&&!repeated) return;
         try
         {
             scanner.TemporarilySkipCurrentChannelUntil(DateTime.UtcNow.AddMinutes(10));
             recent?.Clear();
             _activeSignalFrequency=0;
-            _activeSignalSamples.Clear();
+            lock(_activeSignalSamples) _activeSignalSamples.Clear();
         }catch{}
     }
 
@@ -517,14 +522,14 @@ private TabItem NewTab(string header, UIElement content, Style style)
     }
 
     private void OpenSelectedRecording() { if (_recordingsGrid?.SelectedItem is RecordingRow row) { if(_enhancedRecordingPlayerEnabled){var player=new RecordingPlayerWindow(row.Path); var owner=Application.Current?.Windows.OfType<Window>().FirstOrDefault(window=>window.IsActive); if(owner!=null) player.Owner=owner; player.Show(); return;} OpenPath(row.Path); } }
-    private static void OpenPath(string path) { try { Directory.CreateDirectory(Directory.Exists(path) ? path : Path.GetDirectoryName(path)); Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); } catch { } }
+    private static void OpenPath(string path) { try { Directory.CreateDirectory(Path.HasExtension(path) ? Path.GetDirectoryName(path) : path); Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); } catch { } }
 
     private void LoadActivity()
     {
         try { if (!File.Exists(ActivityFile)) return;
             var loaded = JsonSerializer.Deserialize<List<ActivityRow>>(File.ReadAllText(ActivityFile));
             if (loaded != null) foreach (var row in loaded.OrderByDescending(x => x.StartedAt).Take(1000)) _activity.Add(row);
-        } catch { }
+        } catch { try { File.Move(ActivityFile, ActivityFile + ".bad", true); } catch { } }
     }
 
     private void SaveActivity()
@@ -539,7 +544,10 @@ private TabItem NewTab(string header, UIElement content, Style style)
         _disposed = true;
         _recordingQuery?.Cancel();
         _spectrumActive = false;
-        _timer.Stop(); Attach(null); SaveActivity(); SaveSettings();
+        _timer.Stop(); Attach(null);
+        // A transmission still open ends here, so it is not saved without its end.
+        foreach (var row in _active.Values) row.EndedAt = DateTime.Now;
+        _active.Clear(); SaveActivity(); SaveSettings();
     }
 
     public sealed class ActivityRow
@@ -578,7 +586,7 @@ private TabItem NewTab(string header, UIElement content, Style style)
         public string TypicalHours { get; set; } = "";
         public DateTime LastHeard { get; set; }
         public string FrequencyText => $"{FrequencyHz / 1_000_000.0:F6} MHz";
-        public string TotalTimeText => TimeSpan.FromSeconds(TotalSeconds).ToString(@"hh\:mm\:ss");
+        public string TotalTimeText => $@"{(int)(TotalSeconds / 3600):00}:{TimeSpan.FromSeconds(TotalSeconds):mm\:ss}";
         public string AverageSignalText => $"{AverageSignalDb:F1} dBFS";
         public string MaximumSignalText => $"{MaximumSignalDb:F1} dBFS";
         public string LastHeardText => LastHeard.ToString("yyyy-MM-dd HH:mm:ss");

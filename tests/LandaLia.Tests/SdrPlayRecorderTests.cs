@@ -6,8 +6,8 @@ namespace LandaLia.Tests;
 
 /// <summary>
 /// The SDRplay transmission recorder on Debian's ffmpeg, fed 16-bit mono PCM at 48 kHz as the bar
-/// feeds it from the scanner's audio, and the scanner's memory list (the device itself runs on
-/// Windows only).
+/// feeds it from the scanner's audio, the scanner's memory list and options (the device itself
+/// runs on Windows only) and the insights' total time per channel.
 /// </summary>
 public class SdrPlayRecorderTests
 {
@@ -89,4 +89,16 @@ public class SdrPlayRecorderTests
         Assert.Equal("Repeater", Assert.Single(scanner.Channels).Name);
         Assert.Equal("Repeater", Assert.Single(scanner.Engine.Channels).Name);
     }
+
+    [Fact]
+    public void SampleRateSetOnTheScannerReachesTheEngine()
+    {
+        using var scanner = new SdrPlayFeatureScanner();
+        scanner.Options.SampleRate = 6_000_000;
+        Assert.Equal(6_000_000u, scanner.ActualSampleRate);
+    }
+
+    [Fact]
+    public void ChannelTotalTimeOverADayKeepsItsDaysAsHours() =>
+        Assert.Equal("25:00:05", new SdrPlayScannerInsights.ChannelIntelligenceRow { TotalSeconds = 90_005 }.TotalTimeText);
 }
