@@ -384,6 +384,13 @@ namespace LandaLia
                     return;
                 }
 
+                // A scan that ended by itself (device removed, a fault) still holds its device and
+                // audio output.
+                if (_scanTask != null)
+                {
+                    Cleanup();
+                }
+
                 State = ScannerState.Starting;
                 _cts = CancellationTokenSource.CreateLinkedTokenSource(token);
             }
