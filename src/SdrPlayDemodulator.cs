@@ -24,10 +24,10 @@ internal sealed class SdrPlayDemodulator
     {
         // Any change of rate, mode, offset or deviation rebuilds filters and clears all state,
         // which drops filter history and interpolation phase.
-        if (_rate != rate || _am != am || _offset != offsetHz || _fmDeviation != fmDeviationHz)
+        if (_rate != rate || _am != am || _offset != offsetHz || _fmDeviation != Math.Clamp(fmDeviationHz, 2500, 5000))
         {
-            // Deviation is clamped to 2500–5000 Hz while the unclamped request is never stored, so
-            // a value outside that range rebuilds state on every call.
+            // Deviation is clamped to 2500–5000 Hz, and the test above compares the clamped
+            // request, so a value outside that range does not rebuild state on every call.
             _rate = rate; _am = am; _fmDeviation = Math.Clamp(fmDeviationHz, 2500, 5000); _offset = offsetHz;
             _oscI = 1; _oscQ = 0; _oscCount = 0;
             _rotationI = Math.Cos(-2 * Math.PI * offsetHz / rate);

@@ -25,10 +25,10 @@ internal sealed class SdrPlayDigitalDiscriminator
         float volume, double offsetHz = 0, double fmDeviationHz = 5000)
     {
         if (_rate != rate || _am != am || _offset != offsetHz ||
-            _fmDeviation != fmDeviationHz)
+            _fmDeviation != Math.Clamp(fmDeviationHz, 2500, 5000))
         {
-            // The unclamped requested deviation is not stored, so values outside 2500–5000 Hz
-            // force a rebuild each call.
+            // Deviation is clamped to 2500–5000 Hz, and the test above compares the clamped
+            // request, so a value outside that range does not rebuild state on every call.
             _rate = rate; _am = am; _fmDeviation = Math.Clamp(fmDeviationHz, 2500, 5000); _offset = offsetHz;
             _oscI = 1; _oscQ = 0; _oscCount = 0;
             _rotationI = Math.Cos(-2 * Math.PI * offsetHz / rate);

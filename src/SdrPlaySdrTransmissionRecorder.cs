@@ -477,6 +477,9 @@ namespace LandaLia
 
             CancellationTokenSource cancellation = new();
             _stopDelayCancellation = cancellation;
+            // The token is taken now: a signal block may cancel and dispose the source before
+            // the task first runs.
+            CancellationToken token = cancellation.Token;
 
             // The delayed stop runs on the thread pool and re-enters the lock, so
             // StopRecordingLocked may run on a background thread and raise RecordingStopped from
@@ -485,7 +488,7 @@ namespace LandaLia
             {
                 try
                 {
-                    await Task.Delay(delay ?? StopDelay, cancellation.Token);
+                    await Task.Delay(delay ?? StopDelay, token);
 
                     lock (_syncRoot)
                     {
