@@ -40,6 +40,7 @@ internal sealed class RtlScannerInsights : IDisposable
     private readonly DispatcherTimer _timer;
     private readonly Dictionary<uint, Queue<DateTime>> _recentDetections = new();
     private readonly List<double> _activeSignalSamples = new();
+    private double _activeSignalPeak;
 
     private RtlSdrMemoryScanner? _attachedScanner;
     private DataGrid? _activityGrid;
@@ -396,6 +397,7 @@ private volatile double[] _latestSpectrum = Array.Empty<double>();
                 _activeSignalSamples.Add(e.LevelDb);
                 if (_activeSignalSamples.Count > 240)
                     _activeSignalSamples.RemoveAt(0);
+                _activeSignalPeak = Math.Max(_activeSignalPeak, e.LevelDb);
             }
         }
         if (!e.SquelchOpen && e.NoiseFloorDb is >= -120 and <= 0)
@@ -419,7 +421,7 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
             };
             _activeSignalFrequency = e.Channel.FrequencyHz;
             _activeSignalIsPriority = e.Channel.Priority;
-            lock (_activeSignalSamples) _activeSignalSamples.Clear();
+            lock (_activeSignalSamples) { _activeSignalSamples.Clear(); _activeSignalPeak = _lastLevel; }
             if (!_recentDetections.TryGetValue(e.Channel.FrequencyHz, out var detections))
                 _recentDetections[e.Channel.FrequencyHz] = detections = new Queue<DateTime>();
             detections.Enqueue(DateTime.UtcNow);
@@ -441,7 +443,7 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
             if (_active.Remove(e.Channel.Id, out var row))
             {
                 row.EndedAt = DateTime.Now;
-                row.MaxSignalDb = Math.Max(row.MaxSignalDb, _lastLevel);
+                row.MaxSignalDb = Math.Max(row.MaxSignalDb, Math.Max(_lastLevel, _activeSignalPeak));
                 if (_activityGrid?.IsVisible ?? false) _activityGrid.Items.Refresh();
                 SaveActivity();
                 RebuildSignalMap();
@@ -649,7 +651,13 @@ private void Scanner_SpectrumAvailable(object? sender, RtlSdrMemoryScanner.Spect
                 foreach (var row in saved.OrderByDescending(x => x.StartedAt).Take(1000))
                     _activity.Add(row);
         }
-        catch { }
+        catch
+        {
+            // A file that cannot be read is kept aside, so the next save does not overwrite the
+            // history with an empty list.
+            try { File.Move(ActivityFile, ActivityFile + ".bad", true); }
+            catch { }
+        }
     }
 
     private void SaveActivity()

@@ -221,7 +221,7 @@ private TabItem NewTab(string header, UIElement content, Style style)
         AddTextColumn(_recordingsGrid, "Size", nameof(RecordingRow.SizeText), 80);
         _recordingsGrid.MouseDoubleClick += (_, _) => OpenSelectedRecording();
         var play = NeonButton("PLAY SELECTED"); play.Click += (_,_)=>OpenSelectedRecording();
-        var folder = NeonButton("OPEN FOLDER"); folder.Click += (_,_)=>OpenPath(RecordingsFolder);
+        var folder = NeonButton("OPEN FOLDER"); folder.Click += (_,_)=>{ Directory.CreateDirectory(RecordingsFolder); OpenPath(RecordingsFolder); };
         var buttons = new StackPanel { Orientation = Orientation.Horizontal };
         buttons.Children.Add(play); buttons.Children.Add(folder);
         return WrapWithHeader("AUTOMATIC MP3 RECORDINGS", "Double-click a row to play it.", _recordingsGrid, buttons);
@@ -522,14 +522,16 @@ private TabItem NewTab(string header, UIElement content, Style style)
     }
 
     private void OpenSelectedRecording() { if (_recordingsGrid?.SelectedItem is RecordingRow row) { if(_enhancedRecordingPlayerEnabled){var player=new RecordingPlayerWindow(row.Path); var owner=Application.Current?.Windows.OfType<Window>().FirstOrDefault(window=>window.IsActive); if(owner!=null) player.Owner=owner; player.Show(); return;} OpenPath(row.Path); } }
-    private static void OpenPath(string path) { try { Directory.CreateDirectory(Path.HasExtension(path) ? Path.GetDirectoryName(path) : path); Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); } catch { } }
+    private static void OpenPath(string path) { try { Directory.CreateDirectory(Directory.Exists(path) ? path : Path.GetDirectoryName(path)); Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); } catch { } }
 
     private void LoadActivity()
     {
         try { if (!File.Exists(ActivityFile)) return;
             var loaded = JsonSerializer.Deserialize<List<ActivityRow>>(File.ReadAllText(ActivityFile));
             if (loaded != null) foreach (var row in loaded.OrderByDescending(x => x.StartedAt).Take(1000)) _activity.Add(row);
-        } catch { try { File.Move(ActivityFile, ActivityFile + ".bad", true); } catch { } }
+        }
+        // A file that cannot be read is kept aside, so the next save does not overwrite the history.
+        catch { try { File.Move(ActivityFile, ActivityFile + ".bad", true); } catch { } }
     }
 
     private void SaveActivity()
@@ -547,7 +549,7 @@ private TabItem NewTab(string header, UIElement content, Style style)
         _timer.Stop(); Attach(null);
         // A transmission still open ends here, so it is not saved without its end.
         foreach (var row in _active.Values) row.EndedAt = DateTime.Now;
-        _active.Clear(); SaveActivity(); SaveSettings();
+        SaveActivity(); SaveSettings();
     }
 
     public sealed class ActivityRow
@@ -586,7 +588,7 @@ private TabItem NewTab(string header, UIElement content, Style style)
         public string TypicalHours { get; set; } = "";
         public DateTime LastHeard { get; set; }
         public string FrequencyText => $"{FrequencyHz / 1_000_000.0:F6} MHz";
-        public string TotalTimeText => $@"{(int)(TotalSeconds / 3600):00}:{TimeSpan.FromSeconds(TotalSeconds):mm\:ss}";
+        public string TotalTimeText => $@"{(int)TotalSeconds / 3600:00}:{TimeSpan.FromSeconds(TotalSeconds):mm\:ss}";
         public string AverageSignalText => $"{AverageSignalDb:F1} dBFS";
         public string MaximumSignalText => $"{MaximumSignalDb:F1} dBFS";
         public string LastHeardText => LastHeard.ToString("yyyy-MM-dd HH:mm:ss");

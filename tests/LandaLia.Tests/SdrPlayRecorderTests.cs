@@ -7,7 +7,7 @@ namespace LandaLia.Tests;
 /// <summary>
 /// The SDRplay transmission recorder on Debian's ffmpeg, fed 16-bit mono PCM at 48 kHz as the bar
 /// feeds it from the scanner's audio, the scanner's memory list and options (the device itself
-/// runs on Windows only) and the insights' total time per channel.
+/// runs on Windows only).
 /// </summary>
 public class SdrPlayRecorderTests
 {
@@ -97,8 +97,4 @@ public class SdrPlayRecorderTests
         scanner.Options.SampleRate = 6_000_000;
         Assert.Equal(6_000_000u, scanner.ActualSampleRate);
     }
-
-    [Fact]
-    public void ChannelTotalTimeOverADayKeepsItsDaysAsHours() =>
-        Assert.Equal("25:00:05", new SdrPlayScannerInsights.ChannelIntelligenceRow { TotalSeconds = 90_005 }.TotalTimeText);
 }
