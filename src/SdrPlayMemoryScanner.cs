@@ -376,19 +376,20 @@ namespace LandaLia
         {
             ThrowIfDisposed();
 
+            // A scan that ended by itself (device removed, a fault) still holds its device and
+            // audio output. It is released outside the lock, as StopAsync does, because it may
+            // raise SignalLost.
+            if (_scanTask is { IsCompleted: true })
+            {
+                Cleanup();
+            }
+
             lock (_sync)
             {
                 // A second start while a scan is running is ignored.
                 if (_scanTask is { IsCompleted: false })
                 {
                     return;
-                }
-
-                // A scan that ended by itself (device removed, a fault) still holds its device and
-                // audio output.
-                if (_scanTask != null)
-                {
-                    Cleanup();
                 }
 
                 State = ScannerState.Starting;
