@@ -16,7 +16,7 @@ public class FileItem
     /// <summary>The size as shown; empty for folders.</summary>
     public string Size { get; set; } = "";
     /// <summary>The size in bytes: the panel sorts by it, and transfers store the measured size here.</summary>
-    public long SizeBytes_panel { get; set; }
+    public long SizeBytes { get; set; }
     public string Created { get; set; } = "";
 }
 

@@ -24,13 +24,13 @@ namespace LandaLia
             if (selected.Length == 0) return;
 
             // Sizes are measured off the UI thread and written back to each item, because the
-            // totals and progress below read SizeBytes_panel.
+            // totals and progress below read SizeBytes.
             foreach (var item in selected)
-                item.SizeBytes_panel = await Task.Run(() => GetLocalTransferSize(item));
+                item.SizeBytes = await Task.Run(() => GetLocalTransferSize(item));
 
             // Each item counts as at least one unit, as in the loop below, so the work done never
             // passes the total; Max(1, …) keeps the percentage division from dividing by zero.
-            var totalWork = Math.Max(1L, selected.Sum(item => Math.Max(1L, item.SizeBytes_panel)));
+            var totalWork = Math.Max(1L, selected.Sum(item => Math.Max(1L, item.SizeBytes)));
             // At most seven names are listed in the confirmation; the rest are summed into one
             // extra line.
             var names = selected.Take(7).Select(item => item.Name).ToList();
@@ -41,7 +41,7 @@ namespace LandaLia
                 "FTP://" + profileName + remoteDirectory,
                 selected.Count(item => item.IsDirectory),
                 selected.Count(item => !item.IsDirectory),
-                FormatBytesNice(selected.Where(item => !item.IsDirectory).Sum(item => item.SizeBytes_panel)),
+                FormatBytesNice(selected.Where(item => !item.IsDirectory).Sum(item => item.SizeBytes)),
                 names.ToArray())
             {
                 Owner = this,
@@ -81,7 +81,7 @@ namespace LandaLia
                         // Each item counts as at least one unit of work, so empty files and
                         // folders still advance the bar. With sizes 0 and 500, totalWork is 501
                         // and the two items add 1 and 500.
-                        var itemSize = Math.Max(1L, item.SizeBytes_panel);
+                        var itemSize = Math.Max(1L, item.SizeBytes);
                         progressWindow.UpdateUI(item.Name, 0, itemSize, 0, completedWork, totalWork, (int)(completedWork * 100 / totalWork));
                         var remotePath = CombineFtpPath(remoteDirectory, item.Name);
                         var exists = item.IsDirectory
@@ -218,7 +218,7 @@ namespace LandaLia
                     Name = entry.Name,
                     Extension = entry.Type == FtpObjectType.Directory ? "<DIR>" : Path.GetExtension(entry.Name),
                     Size = entry.Type == FtpObjectType.File ? entry.Size.ToString() : "",
-                    SizeBytes_panel = entry.Type == FtpObjectType.File ? entry.Size : 0,
+                    SizeBytes = entry.Type == FtpObjectType.File ? entry.Size : 0,
                     Created = entry.Modified.ToString("yyyy-MM-dd HH:mm"),
                     FullPath = entry.FullName,
                     IsDirectory = entry.Type == FtpObjectType.Directory,

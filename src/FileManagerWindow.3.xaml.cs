@@ -31,11 +31,11 @@ namespace LandaLia
             // Sizes are measured off the UI thread because a folder size means walking its whole
             // tree; the results feed both the confirm dialog and the progress totals.
             foreach (FileItem item in source)
-                item.SizeBytes_panel = await Task.Run(() => GetLocalTransferSize(item));
+                item.SizeBytes = await Task.Run(() => GetLocalTransferSize(item));
 
             // Each item counts as at least 1 unit, as in the loop below, so the work done never
             // passes the total; e.g. a selection of three empty files gives totalWork 3.
-            long totalWork = Math.Max(1L, source.Sum(item => Math.Max(1L, item.SizeBytes_panel)));
+            long totalWork = Math.Max(1L, source.Sum(item => Math.Max(1L, item.SizeBytes)));
             // The confirm dialog lists at most seven names; with ten items it shows seven plus "…
             // (+3 next)".
             List<string> names = source.Take(7).Select(item => item.Name).ToList();
@@ -47,7 +47,7 @@ namespace LandaLia
                 $"FTP://{profileName}{remoteDir}",
                 source.Count(item => item.IsDirectory),
                 source.Count(item => !item.IsDirectory),
-                FormatBytesNice(source.Where(item => !item.IsDirectory).Sum(item => item.SizeBytes_panel)),
+                FormatBytesNice(source.Where(item => !item.IsDirectory).Sum(item => item.SizeBytes)),
                 names.ToArray())
             {
                 Owner = this,
@@ -89,7 +89,7 @@ namespace LandaLia
 
                     // Each item counts as at least 1 unit so empty files still move the progress
                     // bar.
-                    long itemWork = Math.Max(1L, item.SizeBytes_panel);
+                    long itemWork = Math.Max(1L, item.SizeBytes);
                     progressWindow.UpdateUI(item.Name, 0, itemWork, 0, completedWork, totalWork,
                         (int)(completedWork * 100 / totalWork));
 

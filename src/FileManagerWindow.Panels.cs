@@ -99,7 +99,7 @@ namespace LandaLia
                         Name = entry.Name,
                         Extension = file == null ? "<DIR>" : file.Extension,
                         Size = file?.Length.ToString() ?? "",
-                        SizeBytes_panel = file?.Length ?? 0,
+                        SizeBytes = file?.Length ?? 0,
                         Created = entry.CreationTime.ToString("yyyy-MM-dd HH:mm"),
                         FullPath = entry.FullName,
                         IsDirectory = file == null,
@@ -186,7 +186,7 @@ namespace LandaLia
         {
             var entries = items.Where(item => item.Name != "..").ToList();
             return $"{location}    {entries.Count(item => item.IsDirectory)} folders, {entries.Count(item => !item.IsDirectory)} files, " +
-                   FormatBytesNice(entries.Sum(item => item.SizeBytes_panel));
+                   FormatBytesNice(entries.Sum(item => item.SizeBytes));
         }
 
         /// <summary>

@@ -259,7 +259,7 @@ namespace LandaLia
                         // completedWork is passed by value when each item starts and serves as
                         // that item's base offset. For example, after a 10 MB item the next item's
                         // progress starts at 10 MB of totalWork.
-                        IProgress<FtpProgress> progress = CreateFtpProgress(progressWindow, item.Name, item.SizeBytes_panel, completedWork, totalWork);
+                        IProgress<FtpProgress> progress = CreateFtpProgress(progressWindow, item.Name, item.SizeBytes, completedWork, totalWork);
                         if (item.IsDirectory)
                         {
                             // Mirror mode makes the remote folder match the local one, so remote
@@ -345,7 +345,7 @@ namespace LandaLia
 
                     async Task MoveCurrentAsync(bool resume)
                     {
-                        IProgress<FtpProgress> progress = CreateFtpProgress(progressWindow, item.Name, item.SizeBytes_panel, completedWork, totalWork);
+                        IProgress<FtpProgress> progress = CreateFtpProgress(progressWindow, item.Name, item.SizeBytes, completedWork, totalWork);
                         if (item.IsDirectory)
                         {
                             var results = await ftp!.UploadDirectory(
