@@ -33,9 +33,6 @@ public sealed class CopyProgressWindow : Window
 
     public bool CancelRequested { get; private set; }
 
-    /// <summary>The old transfer code's name for CancelRequested.</summary>
-    public bool TransferInterrupted => CancelRequested;
-
     /// <summary>The token of the item being transferred.</summary>
     public CancellationToken CancellationToken => _item.Token;
 
@@ -48,8 +45,6 @@ public sealed class CopyProgressWindow : Window
         _total.Text = $"{FileManagerWindow.FormatBytesNice(completed)} of {FileManagerWindow.FormatBytesNice(total)}";
         _totalBar.Value = overallPercent;
     }
-
-    public void CloseProgress() => Close();
 
     private void AskCancel()
     {

@@ -291,11 +291,11 @@ namespace LandaLia
                     // done.
                     completedWork += GetLocalTransferSize(item);
 
-                    if (progressWindow.TransferInterrupted)
+                    if (progressWindow.CancelRequested)
                         break;
                 }
 
-                return !progressWindow.TransferInterrupted;
+                return !progressWindow.CancelRequested;
             }
             catch (OperationCanceledException)
             {
@@ -310,7 +310,7 @@ namespace LandaLia
             {
                 // The progress window is closed and the panels are refreshed on every exit path,
                 // including cancellation and errors.
-                progressWindow.CloseProgress();
+                progressWindow.Close();
                 RefreshPanels();
             }
         }
@@ -359,7 +359,7 @@ namespace LandaLia
                                 progressWindow.CancellationToken);
                             // The interrupt flag is checked before the local delete, so an
                             // interrupted transfer never removes the source folder.
-                            if (progressWindow.TransferInterrupted)
+                            if (progressWindow.CancelRequested)
                                 throw new OperationCanceledException();
                             if (results.Any(result => result.IsFailed))
                                 throw new IOException($"Upload failed: {item.Name}");
@@ -379,7 +379,7 @@ namespace LandaLia
                             progress: progress);
                         // The same guard applies to files: the local copy is deleted only after an
                         // uninterrupted upload that did not fail.
-                        if (progressWindow.TransferInterrupted)
+                        if (progressWindow.CancelRequested)
                             throw new OperationCanceledException();
                         if (status == FtpStatus.Failed)
                             throw new IOException($"Upload failed: {item.Name}");
@@ -391,11 +391,11 @@ namespace LandaLia
                     await MoveCurrentAsync(resume: false);
                     completedWork += itemWork;
 
-                    if (progressWindow.TransferInterrupted)
+                    if (progressWindow.CancelRequested)
                         break;
                 }
 
-                return !progressWindow.TransferInterrupted;
+                return !progressWindow.CancelRequested;
             }
             catch (OperationCanceledException)
             {
@@ -408,7 +408,7 @@ namespace LandaLia
             }
             finally
             {
-                progressWindow.CloseProgress();
+                progressWindow.Close();
                 RefreshPanels();
             }
         }
