@@ -153,7 +153,7 @@ namespace LandaLia
                         progressWindow.UpdateUI(item.Name, itemSize, itemSize, 100, completedWork, totalWork, (int)(completedWork * 100 / totalWork));
                     }
 
-                    await RefreshFtpListingAsync(ftp, ftpPanel);
+                    await LoadFtpDirectoryAsync(ftp, ftpPanel);
                     LoadDirectory(otherPanel, sourceDirectory);
                 }
                 catch (OperationCanceledException)

@@ -168,7 +168,7 @@ namespace LandaLia
                 }
 
                 // Runs after a break too, so the panel shows partial results.
-                await RefreshFtpListingAsync(ftp, ftpPanel);
+                await LoadFtpDirectoryAsync(ftp, ftpPanel);
             }
             catch (OperationCanceledException)
             {

@@ -60,8 +60,6 @@ namespace LandaLia
         private bool IsCurrentNetworkLoad(DataGrid panel, int navigationVersion) =>
             navigationVersion == (ReferenceEquals(panel, LeftPanel) ? _leftNavigationVersion : _rightNavigationVersion);
 
-        private Task RefreshFtpListingAsync(AsyncFtpClient ftp, DataGrid panel) => LoadFtpDirectoryAsync(ftp, panel);
-
         /// <summary>Lists another remote folder in an FTP panel; on failure the panel keeps its folder.</summary>
         private async Task OpenFtpFolderAsync(DataGrid panel, string remotePath)
         {
@@ -152,9 +150,6 @@ namespace LandaLia
         }
 
         private static string CombineFtpPath(string directory, string name) => directory.TrimEnd('/') + "/" + name;
-
-        /// <summary>The older transfer code's name for CombineFtpPath.</summary>
-        private static string BuildRemoteChildPath(string directory, string name) => CombineFtpPath(directory, name);
 
         private static string GetFtpParentPath(string path)
         {

@@ -251,7 +251,7 @@ namespace LandaLia
 
                 foreach (var item in items)
                 {
-                    string remotePath = BuildRemoteChildPath(_rightPath, item.Name);
+                    string remotePath = CombineFtpPath(_rightPath, item.Name);
                     progressWindow.SetCurrentFile(item.Name);
 
                     async Task UploadCurrentAsync(bool resume)
@@ -340,7 +340,7 @@ namespace LandaLia
 
                 foreach (var item in items)
                 {
-                    string remotePath = BuildRemoteChildPath(_rightPath, item.Name);
+                    string remotePath = CombineFtpPath(_rightPath, item.Name);
                     progressWindow.SetCurrentFile(item.Name);
 
                     async Task MoveCurrentAsync(bool resume)
