@@ -581,17 +581,17 @@ namespace LandaLia
             var sizeFrom = new TextBox { Width = 75, Margin = new Thickness(0, 0, 8, 6) };
             ctrlSize.Children.Add(sizeFrom);
 
-            var mbLabel1 = new TextBlock { Text = "MB", Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
-            Grid.SetColumn(mbLabel1, 1);
-            ctrlSize.Children.Add(mbLabel1);
+            var sizeFromUnit = new TextBlock { Text = "MB", Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(sizeFromUnit, 1);
+            ctrlSize.Children.Add(sizeFromUnit);
 
             var sizeTo = new TextBox { Width = 75, Margin = new Thickness(0, 0, 8, 6) };
             Grid.SetColumn(sizeTo, 2);
             ctrlSize.Children.Add(sizeTo);
 
-            var mbLabel2 = new TextBlock { Text = "MB", VerticalAlignment = VerticalAlignment.Center };
-            Grid.SetColumn(mbLabel2, 3);
-            ctrlSize.Children.Add(mbLabel2);
+            var sizeToUnit = new TextBlock { Text = "MB", VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(sizeToUnit, 3);
+            ctrlSize.Children.Add(sizeToUnit);
 
             AddRow(root, 6, "Size", ctrlSize);
 
