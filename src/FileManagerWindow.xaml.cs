@@ -686,8 +686,8 @@ namespace LandaLia
 
             // The size is entered in MB and converted to bytes. For example, 2.5 becomes
             // 2,621,440. Text that does not parse means no limit.
-            double? sizeMin = double.TryParse(sizeFrom.Text, out double sf) ? (double?)(sf * 1024 * 1024) : null;
-            double? sizeMax = double.TryParse(sizeTo.Text, out double st) ? (double?)(st * 1024 * 1024) : null;
+            double? sizeMin = double.TryParse(sizeFrom.Text, out double sf) ? sf * 1024 * 1024 : null;
+            double? sizeMax = double.TryParse(sizeTo.Text, out double st) ? st * 1024 * 1024 : null;
 
             // Any extension, date or size filter is enough to allow a blank name, which then
             // matches every entry.
