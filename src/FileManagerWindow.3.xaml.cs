@@ -77,7 +77,6 @@ namespace LandaLia
                 ftp = await MyApp.FtpConnectionManager.ConnectProfileAsync(profileName) ??
                       throw new InvalidOperationException("The selected FTP profile was not found.");
 
-                int count = 0;
                 long completedWork = 0;
                 bool overwriteAll = false;
                 bool skipAll = false;
@@ -161,7 +160,6 @@ namespace LandaLia
                         continue;
                     }
 
-                    count++;
                     completedWork += itemWork;
                     progressWindow.UpdateUI(item.Name, itemWork, itemWork, 100, completedWork, totalWork,
                         (int)(completedWork * 100 / totalWork));
