@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using FluentFTP; // FTP support
+using FluentFTP;
 
 namespace LandaLia
 {

@@ -12,7 +12,7 @@ public enum TransferCancelDecision { Resume, SkipCurrent, CancelAll, Back }
 
 public partial class TransferCancelWindow : Window
 {
-    // === AlwaysOnTop === Keep the cancel prompt above normal app windows.
+    // Keep the cancel prompt above normal app windows.
     private static readonly IntPtr HwndTopmost = new(-1);
     private const uint SwpNoMove = 0x0002, SwpNoSize = 0x0001, SwpShowWindow = 0x0040;
     [DllImport("user32.dll")] private static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int x, int y, int cx, int cy, uint flags);

@@ -23,7 +23,7 @@ public partial class TransferConflictWindow : Window
         DataContext = this;
     }
 
-    // === MULTIPLE SELECTION === Return an explicit decision for either one item or the Apply to all group.
+    // Return an explicit decision for either one item or the Apply to all group.
     private void Finish(TransferConflictDecision decision)
     {
         Decision = decision;
