@@ -14,7 +14,7 @@ public sealed class CopyProgressWindow : Window
     private readonly ProgressBar _itemBar = new() { Height = 14, Margin = new Thickness(0, 4, 0, 8) };
     private readonly TextBlock _total = new();
     private readonly ProgressBar _totalBar = new() { Height = 14, Margin = new Thickness(0, 4, 0, 10) };
-    private CancellationTokenSource _item = new();
+    private CancellationTokenSource _itemCancellation = new();
 
     public CopyProgressWindow()
     {
@@ -34,7 +34,7 @@ public sealed class CopyProgressWindow : Window
     public bool CancelRequested { get; private set; }
 
     /// <summary>The token of the item being transferred.</summary>
-    public CancellationToken CancellationToken => _item.Token;
+    public CancellationToken CancellationToken => _itemCancellation.Token;
 
     public void SetCurrentFile(string name) => _file.Text = name;
 
@@ -56,8 +56,8 @@ public sealed class CopyProgressWindow : Window
         }
         else if (prompt.Decision == TransferCancelDecision.SkipCurrent)
         {
-            var skipped = _item;
-            _item = new CancellationTokenSource();
+            var skipped = _itemCancellation;
+            _itemCancellation = new CancellationTokenSource();
             skipped.Cancel();
         }
     }
@@ -65,6 +65,6 @@ public sealed class CopyProgressWindow : Window
     private void CancelAll()
     {
         CancelRequested = true;
-        _item.Cancel();
+        _itemCancellation.Cancel();
     }
 }
