@@ -14,7 +14,7 @@ public sealed class CopyProgressWindow : Window
     private readonly ProgressBar _itemBar = new() { Height = 14, Margin = new Thickness(0, 4, 0, 8) };
     private readonly TextBlock _total = new();
     private readonly ProgressBar _totalBar = new() { Height = 14, Margin = new Thickness(0, 4, 0, 10) };
-    private CancellationTokenSource _item = new();
+    private CancellationTokenSource _itemCancellation = new();
 
     public CopyProgressWindow()
     {
@@ -33,11 +33,8 @@ public sealed class CopyProgressWindow : Window
 
     public bool CancelRequested { get; private set; }
 
-    /// <summary>The old transfer code's name for CancelRequested.</summary>
-    public bool TransferInterrupted => CancelRequested;
-
     /// <summary>The token of the item being transferred.</summary>
-    public CancellationToken CancellationToken => _item.Token;
+    public CancellationToken CancellationToken => _itemCancellation.Token;
 
     public void SetCurrentFile(string name) => _file.Text = name;
 
@@ -49,8 +46,6 @@ public sealed class CopyProgressWindow : Window
         _totalBar.Value = overallPercent;
     }
 
-    public void CloseProgress() => Close();
-
     private void AskCancel()
     {
         var prompt = new TransferCancelWindow { Owner = this };
@@ -61,8 +56,8 @@ public sealed class CopyProgressWindow : Window
         }
         else if (prompt.Decision == TransferCancelDecision.SkipCurrent)
         {
-            var skipped = _item;
-            _item = new CancellationTokenSource();
+            var skipped = _itemCancellation;
+            _itemCancellation = new CancellationTokenSource();
             skipped.Cancel();
         }
     }
@@ -70,6 +65,6 @@ public sealed class CopyProgressWindow : Window
     private void CancelAll()
     {
         CancelRequested = true;
-        _item.Cancel();
+        _itemCancellation.Cancel();
     }
 }

@@ -251,7 +251,7 @@ namespace LandaLia
 
                 foreach (var item in items)
                 {
-                    string remotePath = BuildRemoteChildPath(_rightPath, item.Name);
+                    string remotePath = CombineFtpPath(_rightPath, item.Name);
                     progressWindow.SetCurrentFile(item.Name);
 
                     async Task UploadCurrentAsync(bool resume)
@@ -259,7 +259,7 @@ namespace LandaLia
                         // completedWork is passed by value when each item starts and serves as
                         // that item's base offset. For example, after a 10 MB item the next item's
                         // progress starts at 10 MB of totalWork.
-                        IProgress<FtpProgress> progress = CreateFtpProgress(progressWindow, item.Name, item.SizeBytes_panel, completedWork, totalWork);
+                        IProgress<FtpProgress> progress = CreateFtpProgress(progressWindow, item.Name, item.SizeBytes, completedWork, totalWork);
                         if (item.IsDirectory)
                         {
                             // Mirror mode makes the remote folder match the local one, so remote
@@ -291,11 +291,11 @@ namespace LandaLia
                     // done.
                     completedWork += GetLocalTransferSize(item);
 
-                    if (progressWindow.TransferInterrupted)
+                    if (progressWindow.CancelRequested)
                         break;
                 }
 
-                return !progressWindow.TransferInterrupted;
+                return !progressWindow.CancelRequested;
             }
             catch (OperationCanceledException)
             {
@@ -310,7 +310,7 @@ namespace LandaLia
             {
                 // The progress window is closed and the panels are refreshed on every exit path,
                 // including cancellation and errors.
-                progressWindow.CloseProgress();
+                progressWindow.Close();
                 RefreshPanels();
             }
         }
@@ -340,12 +340,12 @@ namespace LandaLia
 
                 foreach (var item in items)
                 {
-                    string remotePath = BuildRemoteChildPath(_rightPath, item.Name);
+                    string remotePath = CombineFtpPath(_rightPath, item.Name);
                     progressWindow.SetCurrentFile(item.Name);
 
                     async Task MoveCurrentAsync(bool resume)
                     {
-                        IProgress<FtpProgress> progress = CreateFtpProgress(progressWindow, item.Name, item.SizeBytes_panel, completedWork, totalWork);
+                        IProgress<FtpProgress> progress = CreateFtpProgress(progressWindow, item.Name, item.SizeBytes, completedWork, totalWork);
                         if (item.IsDirectory)
                         {
                             var results = await ftp!.UploadDirectory(
@@ -359,7 +359,7 @@ namespace LandaLia
                                 progressWindow.CancellationToken);
                             // The interrupt flag is checked before the local delete, so an
                             // interrupted transfer never removes the source folder.
-                            if (progressWindow.TransferInterrupted)
+                            if (progressWindow.CancelRequested)
                                 throw new OperationCanceledException();
                             if (results.Any(result => result.IsFailed))
                                 throw new IOException($"Upload failed: {item.Name}");
@@ -379,7 +379,7 @@ namespace LandaLia
                             progress: progress);
                         // The same guard applies to files: the local copy is deleted only after an
                         // uninterrupted upload that did not fail.
-                        if (progressWindow.TransferInterrupted)
+                        if (progressWindow.CancelRequested)
                             throw new OperationCanceledException();
                         if (status == FtpStatus.Failed)
                             throw new IOException($"Upload failed: {item.Name}");
@@ -391,11 +391,11 @@ namespace LandaLia
                     await MoveCurrentAsync(resume: false);
                     completedWork += itemWork;
 
-                    if (progressWindow.TransferInterrupted)
+                    if (progressWindow.CancelRequested)
                         break;
                 }
 
-                return !progressWindow.TransferInterrupted;
+                return !progressWindow.CancelRequested;
             }
             catch (OperationCanceledException)
             {
@@ -408,7 +408,7 @@ namespace LandaLia
             }
             finally
             {
-                progressWindow.CloseProgress();
+                progressWindow.Close();
                 RefreshPanels();
             }
         }
@@ -581,17 +581,17 @@ namespace LandaLia
             var sizeFrom = new TextBox { Width = 75, Margin = new Thickness(0, 0, 8, 6) };
             ctrlSize.Children.Add(sizeFrom);
 
-            var mbLabel1 = new TextBlock { Text = "MB", Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
-            Grid.SetColumn(mbLabel1, 1);
-            ctrlSize.Children.Add(mbLabel1);
+            var sizeFromUnit = new TextBlock { Text = "MB", Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(sizeFromUnit, 1);
+            ctrlSize.Children.Add(sizeFromUnit);
 
             var sizeTo = new TextBox { Width = 75, Margin = new Thickness(0, 0, 8, 6) };
             Grid.SetColumn(sizeTo, 2);
             ctrlSize.Children.Add(sizeTo);
 
-            var mbLabel2 = new TextBlock { Text = "MB", VerticalAlignment = VerticalAlignment.Center };
-            Grid.SetColumn(mbLabel2, 3);
-            ctrlSize.Children.Add(mbLabel2);
+            var sizeToUnit = new TextBlock { Text = "MB", VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(sizeToUnit, 3);
+            ctrlSize.Children.Add(sizeToUnit);
 
             AddRow(root, 6, "Size", ctrlSize);
 
@@ -686,8 +686,8 @@ namespace LandaLia
 
             // The size is entered in MB and converted to bytes. For example, 2.5 becomes
             // 2,621,440. Text that does not parse means no limit.
-            double? sizeMin = double.TryParse(sizeFrom.Text, out double sf) ? (double?)(sf * 1024 * 1024) : null;
-            double? sizeMax = double.TryParse(sizeTo.Text, out double st) ? (double?)(st * 1024 * 1024) : null;
+            double? sizeMin = double.TryParse(sizeFrom.Text, out double sf) ? sf * 1024 * 1024 : null;
+            double? sizeMax = double.TryParse(sizeTo.Text, out double st) ? st * 1024 * 1024 : null;
 
             // Any extension, date or size filter is enough to allow a blank name, which then
             // matches every entry.
