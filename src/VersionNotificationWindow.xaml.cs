@@ -4,8 +4,7 @@ using System.Windows.Threading;
 
 namespace LandaLia;
 
-// === Adding version reminder notification === Small window that reports the result
-// of the version check and closes itself after a while.
+// Small window that reports the result of the version check and closes itself after a while.
 public partial class VersionNotificationWindow : Window
 {
     private readonly string _downloadUrl;
