@@ -43,7 +43,7 @@ namespace LandaLia
                 return;
             }
 
-            if (result.Item1)
+            if (result.Ok)
             {
                 // Setting DialogResult closes a ShowDialog window and reports success; Cancel
                 // leaves it false.
@@ -52,7 +52,7 @@ namespace LandaLia
                 return;
             }
 
-            StatusText.Text = result.Item2;
+            StatusText.Text = result.Message;
             SaveButton.IsEnabled = true;
         }
 
