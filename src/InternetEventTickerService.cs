@@ -216,11 +216,11 @@ namespace LandaLia
 
                 // AQI bands: up to 40 shows as good, 41 to 70 as moderate, and above 70 as a
                 // warning.
-                var air2 = aqi <= 40 ? "Air ✓" : aqi <= 70 ? "Air moderate" : "Air ⚠";
+                var airText = aqi <= 40 ? "Air ✓" : aqi <= 70 ? "Air moderate" : "Air ⚠";
                 // Codes 0 and 1 show sun, 2 and 3 show partly cloudy, and everything higher,
                 // including fog and rain, shows cloud.
                 var icon = currentCode <= 1 ? "☀" : currentCode <= 3 ? "⛅" : "☁";
-                var basic = $"{icon} {temperature:0.0}°C | {air2} | Kp {kpValue:0.0}";
+                var basic = $"{icon} {temperature:0.0}°C | {airText} | Kp {kpValue:0.0}";
                 // The basic line is raised to Warning when AQI is above 70 or Kp is 5 or more. For
                 // example, AQI 75 with Kp 2.0 gives Warning.
                 var basicLevel = aqi > 70 || kpValue >= 5 ? EventLevel.Warning : EventLevel.Calm;
