@@ -19,7 +19,7 @@ namespace LandaLia
             Timeout = TimeSpan.FromSeconds(12)
         };
 
-        private readonly DispatcherTimer _timer = new()
+        private readonly DispatcherTimer _refreshTimer = new()
         {
             Interval = TimeSpan.FromMinutes(10)
         };
@@ -69,8 +69,8 @@ namespace LandaLia
         {
             Load();
             // An async void handler. RefreshAsync catches its own errors, so a tick cannot throw.
-            _timer.Tick += async (_, _) => await RefreshAsync();
-            _timer.Start();
+            _refreshTimer.Tick += async (_, _) => await RefreshAsync();
+            _refreshTimer.Start();
             _displayTimer.Tick += (_, _) => RotateDisplayedMessage();
             _displayTimer.Start();
         }
@@ -492,7 +492,7 @@ namespace LandaLia
 
         public void Dispose()
         {
-            _timer.Stop();
+            _refreshTimer.Stop();
             _displayTimer.Stop();
             _http.Dispose();
         }
