@@ -94,20 +94,21 @@ namespace LandaLia
             Point second = new Point(center.X - r * 0.58, center.Y + r * 0.23);
             Point[] centers = new Point[5];
             centers[0] = second;
-            // The pinion sizes (left) and wheel sizes (right) pair by index, and both arrays must
-            // stay four long to fit centers and angles.
-            int[] left = { 8, 8, 8, 8 }, right = { 40, 96, 24, 32 };
+            // The pinion and wheel tooth counts pair by index, and both arrays must stay four long
+            // to fit centers and angles.
+            int[] pinionTeeth = { 8, 8, 8, 8 }, wheelTeeth = { 40, 96, 24, 32 };
             double[] angles = new double[5];
             angles[0] = seconds * 6;
             for (int i = 0; i < 4; i++)
             {
                 // The centres are spaced by the sum of the two pitch radii (teeth * module), so
                 // the pinion of stage i just touches the wheel of stage i+1.
-                centers[i + 1] = new Point(centers[i].X + (left[i] + right[i]) * module, centers[i].Y);
-                // Each driven wheel turns the opposite way at left/right of its driver's speed,
-                // offset by 180 - 180/right, which is half a tooth pitch so the teeth interleave.
+                centers[i + 1] = new Point(centers[i].X + (pinionTeeth[i] + wheelTeeth[i]) * module, centers[i].Y);
+                // Each driven wheel turns the opposite way at pinionTeeth/wheelTeeth of its
+                // driver's speed, offset by 180 - 180/wheelTeeth, which is half a tooth pitch so
+                // the teeth interleave.
                 // For 8 into 40 teeth: angle1 = 175.5 - 0.2 * angle0.
-                angles[i + 1] = (right[i] * 180 - 180 - left[i] * angles[i]) / right[i];
+                angles[i + 1] = (wheelTeeth[i] * 180 - 180 - pinionTeeth[i] * angles[i]) / wheelTeeth[i];
             }
             Color[] brass =
             {
@@ -119,12 +120,12 @@ namespace LandaLia
             // rather than derived from the module, so it does not set the spacing.
             DrawGear(dc, centers[0], r * .13, 28, angles[0] % 360, brass[0]);
             for (int i = 1; i < 5; i++)
-                DrawGear(dc, centers[i], right[i - 1] * module, right[i - 1],
+                DrawGear(dc, centers[i], wheelTeeth[i - 1] * module, wheelTeeth[i - 1],
                     angles[i] % 360, brass[i]);
             // Draw the pinions above their companion wheels. This makes every
             // mated pair visibly engage, like a laid-out watch movement.
             for (int i = 0; i < 4; i++)
-                DrawGear(dc, centers[i], left[i] * module, left[i], angles[i] % 360, brass[i]);
+                DrawGear(dc, centers[i], pinionTeeth[i] * module, pinionTeeth[i], angles[i] % 360, brass[i]);
         }
 
         // Teeth are a periodic trace in polar coordinates, not one rotated teeth
