@@ -334,7 +334,7 @@ namespace LandaLia
             dc.Pop();
             // Dark steel hour/minute hands with a pale chronometer edge help separate
             // the active hand from the brass dial.
-            Brush brushed = seconds ? MovementGold() : (Brush)new LinearGradientBrush(
+            Brush brushed = seconds ? MovementGold() : new LinearGradientBrush(
                 new GradientStopCollection
                 {
                     new GradientStop(Color.FromRgb(250, 252, 255), 0),
