@@ -62,16 +62,16 @@ public sealed class RadioActivationSpot
                 return "Unknown frequency";
             }
 
-            double FrequencyKHzValue = FrequencyKHz.Value;
+            double frequencyKHz = FrequencyKHz.Value;
 
             // From 1000 kHz up the value is shown in MHz with three decimals, so 14062 kHz reads
             // "14.062 MHz"; below that it stays in kHz, so 475.5 reads "475.5 kHz".
-            if (FrequencyKHzValue >= 1000)
+            if (frequencyKHz >= 1000)
             {
-                return $"{FrequencyKHzValue / 1000:0.000} MHz";
+                return $"{frequencyKHz / 1000:0.000} MHz";
             }
 
-            return $"{FrequencyKHzValue:0.0} kHz";
+            return $"{frequencyKHz:0.0} kHz";
         }
     }
 
@@ -81,22 +81,22 @@ public sealed class RadioActivationSpot
         {
             // A future SpotTimeUtc gives a negative age, which is under one minute and so shows
             // "Now".
-            TimeSpan Age = DateTimeOffset.UtcNow - SpotTimeUtc;
+            TimeSpan age = DateTimeOffset.UtcNow - SpotTimeUtc;
 
-            if (Age.TotalMinutes < 1)
+            if (age.TotalMinutes < 1)
             {
                 return "Now";
             }
 
-            if (Age.TotalHours < 1)
+            if (age.TotalHours < 1)
             {
                 // Math.Max keeps the text at "1 min ago" or more, since whole minutes are cut
                 // down, so 61.9 s reads as 1 min.
-                return $"{Math.Max(1, (int)Age.TotalMinutes)} min ago";
+                return $"{Math.Max(1, (int)age.TotalMinutes)} min ago";
             }
 
             // Hours are truncated, so an age of 2 h 59 min shows "2 h ago".
-            return $"{(int)Age.TotalHours} h ago";
+            return $"{(int)age.TotalHours} h ago";
         }
     }
 
@@ -106,16 +106,16 @@ public sealed class RadioActivationSpot
         {
             // The leading space is built in here so an empty mode leaves no extra space after the
             // frequency.
-            string ModeText = string.IsNullOrWhiteSpace(Mode)
+            string modeText = string.IsNullOrWhiteSpace(Mode)
                 ? string.Empty
                 : $" {Mode}";
 
             // With no location name only the reference is shown, with no dangling dash.
-            string LocationText = string.IsNullOrWhiteSpace(LocationName)
+            string locationText = string.IsNullOrWhiteSpace(LocationName)
                 ? Reference
                 : $"{Reference} – {LocationName}";
 
-            return $"{Icon} {ActivatorCallsign} | {LocationText} | {FrequencyText}{ModeText} | {AgeText}";
+            return $"{Icon} {ActivatorCallsign} | {locationText} | {FrequencyText}{modeText} | {AgeText}";
         }
     }
 }
@@ -236,16 +236,16 @@ public sealed class SotaPotaActivityService : IDisposable
         this._refreshing = true;
         try
         {
-            var SotaTask = this.GetSpotsAsync(this.SotaSpotsUrl, RadioActivationProgram.Sota);
-            var PotaTask = this.GetSpotsAsync(this.PotaSpotsUrl, RadioActivationProgram.Pota);
-            await Task.WhenAll(SotaTask, PotaTask);
+            var sotaTask = this.GetSpotsAsync(this.SotaSpotsUrl, RadioActivationProgram.Sota);
+            var potaTask = this.GetSpotsAsync(this.PotaSpotsUrl, RadioActivationProgram.Pota);
+            await Task.WhenAll(sotaTask, potaTask);
 
             this.ActivityUpdated?.Invoke(this,
-                new SotaPotaActivityEventArgs(SotaTask.Result, PotaTask.Result, DateTimeOffset.UtcNow));
+                new SotaPotaActivityEventArgs(sotaTask.Result, potaTask.Result, DateTimeOffset.UtcNow));
         }
-        catch (Exception Error)
+        catch (Exception error)
         {
-            this.ActivityFailed?.Invoke(this, new SotaPotaActivityErrorEventArgs(Error, DateTimeOffset.UtcNow));
+            this.ActivityFailed?.Invoke(this, new SotaPotaActivityErrorEventArgs(error, DateTimeOffset.UtcNow));
         }
         finally
         {
@@ -255,14 +255,14 @@ public sealed class SotaPotaActivityService : IDisposable
 
     private async Task<IReadOnlyList<RadioActivationSpot>> GetSpotsAsync(string url, RadioActivationProgram program)
     {
-        using var Document = JsonDocument.Parse(await this._httpClient.GetStringAsync(url));
+        using var document = JsonDocument.Parse(await this._httpClient.GetStringAsync(url));
 
         // One spot per station, its newest, and the newest stations first.
-        return Document.RootElement.EnumerateArray()
-            .Select(Item => program == RadioActivationProgram.Sota ? ReadSotaSpot(Item) : ReadPotaSpot(Item))
-            .GroupBy(Spot => Spot.ActivatorCallsign, StringComparer.OrdinalIgnoreCase)
-            .Select(Station => Station.MaxBy(Spot => Spot.SpotTimeUtc)!)
-            .OrderByDescending(Spot => Spot.SpotTimeUtc)
+        return document.RootElement.EnumerateArray()
+            .Select(item => program == RadioActivationProgram.Sota ? ReadSotaSpot(item) : ReadPotaSpot(item))
+            .GroupBy(spot => spot.ActivatorCallsign, StringComparer.OrdinalIgnoreCase)
+            .Select(station => station.MaxBy(spot => spot.SpotTimeUtc)!)
+            .OrderByDescending(spot => spot.SpotTimeUtc)
             .Take(Math.Max(0, this.MaximumStations))
             .ToList();
     }
@@ -287,7 +287,7 @@ public sealed class SotaPotaActivityService : IDisposable
     private static RadioActivationSpot ReadPotaSpot(JsonElement item)
     {
         // POTA gives the frequency in kHz and the grid square in six or four characters.
-        string Grid = ReadText(item, "grid6");
+        string grid = ReadText(item, "grid6");
 
         return new RadioActivationSpot
         {
@@ -296,7 +296,7 @@ public sealed class SotaPotaActivityService : IDisposable
             Reference = ReadText(item, "reference"),
             LocationName = ReadText(item, "name"),
             LocationDescription = ReadText(item, "locationDesc"),
-            Grid = Grid.Length > 0 ? Grid : ReadText(item, "grid4"),
+            Grid = grid.Length > 0 ? grid : ReadText(item, "grid4"),
             FrequencyKHz = ReadNumber(item, "frequency"),
             Mode = ReadText(item, "mode"),
             SpotTimeUtc = ReadTime(item, "spotTime"),
@@ -310,21 +310,21 @@ public sealed class SotaPotaActivityService : IDisposable
     private static string ReadText(JsonElement item, string name)
     {
         // A missing field or JSON null reads as empty text.
-        return item.TryGetProperty(name, out var Value) && Value.ValueKind == JsonValueKind.String
-            ? Value.GetString()!.Trim()
+        return item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
+            ? value.GetString()!.Trim()
             : string.Empty;
     }
 
     private static double? ReadNumber(JsonElement item, string name)
     {
         // The servers send numbers either as JSON numbers or as text.
-        if (item.TryGetProperty(name, out var Value) && Value.ValueKind == JsonValueKind.Number)
+        if (item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number)
         {
-            return Value.GetDouble();
+            return value.GetDouble();
         }
 
-        return double.TryParse(ReadText(item, name), NumberStyles.Float, CultureInfo.InvariantCulture, out double Number)
-            ? Number
+        return double.TryParse(ReadText(item, name), NumberStyles.Float, CultureInfo.InvariantCulture, out double number)
+            ? number
             : null;
     }
 
@@ -332,8 +332,8 @@ public sealed class SotaPotaActivityService : IDisposable
     {
         // Both servers give UTC times without an offset; an unreadable time counts as the oldest.
         DateTimeOffset.TryParse(ReadText(item, name), CultureInfo.InvariantCulture,
-            DateTimeStyles.AssumeUniversal, out DateTimeOffset Time);
-        return Time;
+            DateTimeStyles.AssumeUniversal, out DateTimeOffset time);
+        return time;
     }
 
     public void Dispose()
