@@ -358,19 +358,19 @@ namespace LandaLia
                     new Point(c.X, c.Y + r * .13), r * .022, r * .022);
             }
             Point tip = new Point(c.X, c.Y - length * .91);
-            double live = Math.Max(seconds ? 1.5 : 2.1, r * (seconds ? .011 : .016));
+            double tipRadius = Math.Max(seconds ? 1.5 : 2.1, r * (seconds ? .011 : .016));
             var aura = new RadialGradientBrush();
             aura.GradientStops.Add(new GradientStop(Color.FromArgb(155, accent.R, accent.G, accent.B), 0));
             aura.GradientStops.Add(new GradientStop(Color.FromArgb(70, accent.R, accent.G, accent.B), .35));
             aura.GradientStops.Add(new GradientStop(Color.FromArgb(0, accent.R, accent.G, accent.B), 1));
-            dc.DrawEllipse(aura, null, tip, live * 3.8, live * 3.8);
+            dc.DrawEllipse(aura, null, tip, tipRadius * 3.8, tipRadius * 3.8);
             dc.DrawEllipse(new SolidColorBrush(Color.FromRgb(5, 12, 24)), null,
-                new Point(tip.X + .5, tip.Y + .8), live + .7, live + .7);
-            var point = new RadialGradientBrush(Colors.White, accent)
+                new Point(tip.X + .5, tip.Y + .8), tipRadius + .7, tipRadius + .7);
+            var tipBrush = new RadialGradientBrush(Colors.White, accent)
             { GradientOrigin = new Point(.3, .23), Center = new Point(.35, .3), RadiusX = .85, RadiusY = .85 };
-            dc.DrawEllipse(point, new Pen(new SolidColorBrush(accent), .7), tip, live, live);
+            dc.DrawEllipse(tipBrush, new Pen(new SolidColorBrush(accent), .7), tip, tipRadius, tipRadius);
             dc.DrawEllipse(Brushes.White, null,
-                new Point(tip.X - live * .25, tip.Y - live * .3), live * .25, live * .25);
+                new Point(tip.X - tipRadius * .25, tip.Y - tipRadius * .3), tipRadius * .25, tipRadius * .25);
             dc.Pop();
         }
 
