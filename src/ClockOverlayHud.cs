@@ -94,20 +94,21 @@ namespace LandaLia
             Point second = new Point(center.X - r * 0.58, center.Y + r * 0.23);
             Point[] centers = new Point[5];
             centers[0] = second;
-            // The pinion sizes (left) and wheel sizes (right) pair by index, and both arrays must
-            // stay four long to fit centers and angles.
-            int[] left = { 8, 8, 8, 8 }, right = { 40, 96, 24, 32 };
+            // The pinion and wheel tooth counts pair by index, and both arrays must stay four long
+            // to fit centers and angles.
+            int[] pinionTeeth = { 8, 8, 8, 8 }, wheelTeeth = { 40, 96, 24, 32 };
             double[] angles = new double[5];
             angles[0] = seconds * 6;
             for (int i = 0; i < 4; i++)
             {
                 // The centres are spaced by the sum of the two pitch radii (teeth * module), so
                 // the pinion of stage i just touches the wheel of stage i+1.
-                centers[i + 1] = new Point(centers[i].X + (left[i] + right[i]) * module, centers[i].Y);
-                // Each driven wheel turns the opposite way at left/right of its driver's speed,
-                // offset by 180 - 180/right, which is half a tooth pitch so the teeth interleave.
+                centers[i + 1] = new Point(centers[i].X + (pinionTeeth[i] + wheelTeeth[i]) * module, centers[i].Y);
+                // Each driven wheel turns the opposite way at pinionTeeth/wheelTeeth of its
+                // driver's speed, offset by 180 - 180/wheelTeeth, which is half a tooth pitch so
+                // the teeth interleave.
                 // For 8 into 40 teeth: angle1 = 175.5 - 0.2 * angle0.
-                angles[i + 1] = (right[i] * 180 - 180 - left[i] * angles[i]) / right[i];
+                angles[i + 1] = (wheelTeeth[i] * 180 - 180 - pinionTeeth[i] * angles[i]) / wheelTeeth[i];
             }
             Color[] brass =
             {
@@ -119,12 +120,12 @@ namespace LandaLia
             // rather than derived from the module, so it does not set the spacing.
             DrawGear(dc, centers[0], r * .13, 28, angles[0] % 360, brass[0]);
             for (int i = 1; i < 5; i++)
-                DrawGear(dc, centers[i], right[i - 1] * module, right[i - 1],
+                DrawGear(dc, centers[i], wheelTeeth[i - 1] * module, wheelTeeth[i - 1],
                     angles[i] % 360, brass[i]);
             // Draw the pinions above their companion wheels. This makes every
             // mated pair visibly engage, like a laid-out watch movement.
             for (int i = 0; i < 4; i++)
-                DrawGear(dc, centers[i], left[i] * module, left[i], angles[i] % 360, brass[i]);
+                DrawGear(dc, centers[i], pinionTeeth[i] * module, pinionTeeth[i], angles[i] % 360, brass[i]);
         }
 
         // Teeth are a periodic trace in polar coordinates, not one rotated teeth
@@ -333,7 +334,7 @@ namespace LandaLia
             dc.Pop();
             // Dark steel hour/minute hands with a pale chronometer edge help separate
             // the active hand from the brass dial.
-            Brush brushed = seconds ? MovementGold() : (Brush)new LinearGradientBrush(
+            Brush brushed = seconds ? MovementGold() : new LinearGradientBrush(
                 new GradientStopCollection
                 {
                     new GradientStop(Color.FromRgb(250, 252, 255), 0),
@@ -357,19 +358,19 @@ namespace LandaLia
                     new Point(c.X, c.Y + r * .13), r * .022, r * .022);
             }
             Point tip = new Point(c.X, c.Y - length * .91);
-            double live = Math.Max(seconds ? 1.5 : 2.1, r * (seconds ? .011 : .016));
+            double tipRadius = Math.Max(seconds ? 1.5 : 2.1, r * (seconds ? .011 : .016));
             var aura = new RadialGradientBrush();
             aura.GradientStops.Add(new GradientStop(Color.FromArgb(155, accent.R, accent.G, accent.B), 0));
             aura.GradientStops.Add(new GradientStop(Color.FromArgb(70, accent.R, accent.G, accent.B), .35));
             aura.GradientStops.Add(new GradientStop(Color.FromArgb(0, accent.R, accent.G, accent.B), 1));
-            dc.DrawEllipse(aura, null, tip, live * 3.8, live * 3.8);
+            dc.DrawEllipse(aura, null, tip, tipRadius * 3.8, tipRadius * 3.8);
             dc.DrawEllipse(new SolidColorBrush(Color.FromRgb(5, 12, 24)), null,
-                new Point(tip.X + .5, tip.Y + .8), live + .7, live + .7);
-            var point = new RadialGradientBrush(Colors.White, accent)
+                new Point(tip.X + .5, tip.Y + .8), tipRadius + .7, tipRadius + .7);
+            var tipBrush = new RadialGradientBrush(Colors.White, accent)
             { GradientOrigin = new Point(.3, .23), Center = new Point(.35, .3), RadiusX = .85, RadiusY = .85 };
-            dc.DrawEllipse(point, new Pen(new SolidColorBrush(accent), .7), tip, live, live);
+            dc.DrawEllipse(tipBrush, new Pen(new SolidColorBrush(accent), .7), tip, tipRadius, tipRadius);
             dc.DrawEllipse(Brushes.White, null,
-                new Point(tip.X - live * .25, tip.Y - live * .3), live * .25, live * .25);
+                new Point(tip.X - tipRadius * .25, tip.Y - tipRadius * .3), tipRadius * .25, tipRadius * .25);
             dc.Pop();
         }
 
