@@ -218,15 +218,13 @@ namespace LandaLia.MediaTools
 
         private void AddOutputFormat(string name, string extension)
         {
-            ItemCollection items = OutputFormatComboBox.Items;
-
             var item = new ComboBoxItem
             {
                 Content = $"{name} ({extension})",
                 Tag = extension
             };
 
-            items.Add(item);
+            OutputFormatComboBox.Items.Add(item);
         }
 
         private void UpdateInputButtonsDescription()
