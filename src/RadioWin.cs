@@ -78,9 +78,9 @@ internal sealed class RadioSidebandDemodulator
             // Linear interpolation between the previous and current filtered samples places the
             // output at the exact crossing point.
             double blend = 1 - _clock / step;
-            double source_i = _lastI + blend * (i - _lastI);
-            double source_q = _lastQ + blend * (q - _lastQ);
-            double audio = source_i * Math.Cos(_audioPhase) - source_q * Math.Sin(_audioPhase);
+            double blendedI = _lastI + blend * (i - _lastI);
+            double blendedQ = _lastQ + blend * (q - _lastQ);
+            double audio = blendedI * Math.Cos(_audioPhase) - blendedQ * Math.Sin(_audioPhase);
             _audioPhase = Math.IEEERemainder(_audioPhase + _audioStep, 2 * Math.PI);
             // A slow one-pole average tracks and removes any DC left after mixing.
             _dc += .001 * (audio - _dc);
