@@ -17,15 +17,15 @@ public sealed class RadioPeakMemory
     {
         // Any rejection clears the candidate so confirmation must restart from scratch.
         if (!Enabled || now < _cooldown || levels.Length < 8 || bin <= 0) { _candidate = Guid.Empty; return null; }
-        var peak = -1; var value = -200d; double center2 = ReceiveFrequencyHz > 0 ? ReceiveFrequencyHz : center;
+        var peak = -1; var value = -200d; double receiveHz = ReceiveFrequencyHz > 0 ? ReceiveFrequencyHz : center;
         // Half span is the distance from the receive frequency to the nearer edge of the spectrum.
-        var span = Math.Min(center2 - (center + start), center + start + (levels.Length - 1) * bin - center2);
+        var span = Math.Min(receiveHz - (center + start), center + start + (levels.Length - 1) * bin - receiveHz);
         var half = HalfSpanHz > 0 ? Math.Min(HalfSpanHz, span) : span;
         var values = new List<double>();
         for (var i = 0; i < levels.Length; i++)
         {
             var offset = start + i * bin;
-            if (!double.IsFinite(levels[i]) || Math.Abs(center + offset - center2) > half) continue;
+            if (!double.IsFinite(levels[i]) || Math.Abs(center + offset - receiveHz) > half) continue;
             values.Add(levels[i]);
             // Bins within three of the spectrum centre are never chosen as the peak.
             if (Math.Abs(offset) > 3 * bin && levels[i] > value) { value = levels[i]; peak = i; }
@@ -35,9 +35,9 @@ public sealed class RadioPeakMemory
         // level.
         if (peak < 0 || values.Count == 0 || value < ReferenceDb - 32 || value - values[values.Count / 2] < 15) { _candidate = Guid.Empty; return null; }
         var frequency = center + start + peak * bin;
-        var current2 = (int)Math.Round((center2 - center - start) / bin);
+        var currentBin = (int)Math.Round((receiveHz - center - start) / bin);
         // If the currently tuned signal is within 3 dB of the peak, no switch is proposed.
-        for (var i = Math.Max(0, current2 - 3); i <= Math.Min(levels.Length - 1, current2 + 3); i++)
+        for (var i = Math.Max(0, currentBin - 3); i <= Math.Min(levels.Length - 1, currentBin + 3); i++)
             if (double.IsFinite(levels[i]) && levels[i] >= value - 3) { _candidate = Guid.Empty; return null; }
         var tolerance = Math.Max(500, Math.Min(2500, bin * 1.5));
         var matches = memories.Where(m => m.Modulation != "Raw" && Math.Abs(m.FrequencyHz - frequency) <= tolerance).ToArray();
