@@ -777,7 +777,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
     /// <summary>
     /// Must be called with `_channelLock` held. Expired entries are removed on lookup.
     /// </summary>
-    private bool IsTemporarilySkipped_NoLock(MemoryChannel channel)
+    private bool IsTemporarilySkippedLocked(MemoryChannel channel)
     {
         if (!_temporaryChannelSkipsUtc.TryGetValue(channel.Id, out var untilUtc))
         {
@@ -1351,7 +1351,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                         lock (_channelLock)
                         {
                             var peakIndex = _channels.FindIndex(c =>
-                                c.Id == target && c.Enabled && !c.Skip && !IsTemporarilySkipped_NoLock(c));
+                                c.Id == target && c.Enabled && !c.Skip && !IsTemporarilySkippedLocked(c));
 
                             if (peakIndex >= 0)
                             {
@@ -1615,7 +1615,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 if (!needsAdvance)
                 {
                     var current = _channels[_currentIndex];
-                    needsAdvance = current.Skip || !current.Enabled || IsTemporarilySkipped_NoLock(current);
+                    needsAdvance = current.Skip || !current.Enabled || IsTemporarilySkippedLocked(current);
                 }
 
                 if (needsAdvance)
@@ -2179,7 +2179,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 var index = (current + step) % _channels.Count;
                 var channel = _channels[index];
 
-                if (channel.Enabled && !channel.Skip && !IsTemporarilySkipped_NoLock(channel))
+                if (channel.Enabled && !channel.Skip && !IsTemporarilySkippedLocked(channel))
                 {
                     return index;
                 }
@@ -2212,7 +2212,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 var index = ((current - step) % _channels.Count + _channels.Count) % _channels.Count;
                 var channel = _channels[index];
 
-                if (channel.Enabled && !channel.Skip && !IsTemporarilySkipped_NoLock(channel))
+                if (channel.Enabled && !channel.Skip && !IsTemporarilySkippedLocked(channel))
                 {
                     return index;
                 }
@@ -2369,7 +2369,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                     centerFrequencyHz,
                     CurrentChannel?.Id ?? Guid.Empty,
                     _channels
-                        .Where(c => c.Enabled && !c.Skip && !IsTemporarilySkipped_NoLock(c))
+                        .Where(c => c.Enabled && !c.Skip && !IsTemporarilySkippedLocked(c))
                         .Select(c => new RadioPeakMemory.Memory(c.Id, c.FrequencyHz, c.Modulation.ToString())),
                     DateTime.UtcNow);
             }
