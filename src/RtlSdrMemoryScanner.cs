@@ -314,7 +314,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
     private double _audioAccumulator;
     private bool _manualNextRequested;
     private bool _manualNextHoldOneChannel;
-    private int _manualHeldMemoryStep;
+    private int _manualMemoryStep;
     private uint _latestSpectrumPeakFrequencyHz;
     private uint _peakCandidateFrequencyHz;
     private bool _autoPeakTuned;
@@ -513,7 +513,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 return false;
             }
 
-            _manualHeldMemoryStep = 1;
+            _manualMemoryStep = 1;
             _manualNextRequested = true;
             _squelchOpen = false;
             _lastSignalUtc = DateTime.MinValue;
@@ -541,7 +541,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 return false;
             }
 
-            _manualHeldMemoryStep = -1;
+            _manualMemoryStep = -1;
             _manualNextRequested = true;
             _squelchOpen = false;
             _lastSignalUtc = DateTime.MinValue;
@@ -1108,7 +1108,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
             _lastSignalUtc = DateTime.MinValue;
             _signalCandidateSinceUtc = DateTime.MinValue;
             // The scan loop leaves the channel and takes the step, as for the paused steps.
-            _manualHeldMemoryStep = 1;
+            _manualMemoryStep = 1;
             _manualNextRequested = true;
             _state = ScannerState.Scanning;
         }
@@ -1124,7 +1124,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
             _squelchOpen = false;
             _lastSignalUtc = DateTime.MinValue;
             _signalCandidateSinceUtc = DateTime.MinValue;
-            _manualHeldMemoryStep = -1;
+            _manualMemoryStep = -1;
             _manualNextRequested = true;
             _state = ScannerState.Scanning;
         }
@@ -1309,8 +1309,8 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                         if (manualNext)
                         {
                             _manualNextRequested = false;
-                            manualStep = _manualHeldMemoryStep;
-                            _manualHeldMemoryStep = 0;
+                            manualStep = _manualMemoryStep;
+                            _manualMemoryStep = 0;
                         }
                     }
 
