@@ -10,16 +10,16 @@ public sealed class RadioNoiseReduction
     /// the Update ranges.
     /// </summary>
     private RadioNoiseSettings _settings = new(false, 0.5, 0.25, 4000, 0, 0.50);
-    private int _learn, _learnCompleted;
+    private int _learnRequested, _learnCompleted;
     public RadioNoiseSettings Settings => Volatile.Read(ref _settings);
-    public int LearnVersion => Volatile.Read(ref _learn);
+    public int LearnVersion => Volatile.Read(ref _learnRequested);
     /// <summary>
     /// Learning is pending while a LearnNoise request has not been acknowledged by CompleteLearning
     /// with the same version.
     /// </summary>
     public bool Learning => LearnVersion != Volatile.Read(ref _learnCompleted);
     public void CompleteLearning(int version) => Volatile.Write(ref _learnCompleted, version);
-    public void LearnNoise() => Interlocked.Increment(ref _learn);
+    public void LearnNoise() => Interlocked.Increment(ref _learnRequested);
     public void Update(RadioNoiseSettings value) => Volatile.Write(ref _settings,
         value with { Strength = Limit(value.Strength, 0, 1), Impulses = Limit(value.Impulses, 0, 1),
             VoiceBandHz = Limit(value.VoiceBandHz, 1800, 12000), NotchHz = Limit(value.NotchHz, 0, 6000),
