@@ -314,7 +314,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
     private double _audioAccumulator;
     private bool _manualNextRequested;
     private bool _manualNextHoldOneChannel;
-    private int _manualHeldMemoryStep;
+    private int _manualMemoryStep;
     private uint _latestSpectrumPeakFrequencyHz;
     private uint _peakCandidateFrequencyHz;
     private bool _autoPeakTuned;
@@ -513,7 +513,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 return false;
             }
 
-            _manualHeldMemoryStep = 1;
+            _manualMemoryStep = 1;
             _manualNextRequested = true;
             _squelchOpen = false;
             _lastSignalUtc = DateTime.MinValue;
@@ -541,7 +541,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 return false;
             }
 
-            _manualHeldMemoryStep = -1;
+            _manualMemoryStep = -1;
             _manualNextRequested = true;
             _squelchOpen = false;
             _lastSignalUtc = DateTime.MinValue;
@@ -777,7 +777,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
     /// <summary>
     /// Must be called with `_channelLock` held. Expired entries are removed on lookup.
     /// </summary>
-    private bool IsTemporarilySkipped_NoLock(MemoryChannel channel)
+    private bool IsTemporarilySkippedLocked(MemoryChannel channel)
     {
         if (!_temporaryChannelSkipsUtc.TryGetValue(channel.Id, out var untilUtc))
         {
@@ -1108,7 +1108,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
             _lastSignalUtc = DateTime.MinValue;
             _signalCandidateSinceUtc = DateTime.MinValue;
             // The scan loop leaves the channel and takes the step, as for the paused steps.
-            _manualHeldMemoryStep = 1;
+            _manualMemoryStep = 1;
             _manualNextRequested = true;
             _state = ScannerState.Scanning;
         }
@@ -1124,7 +1124,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
             _squelchOpen = false;
             _lastSignalUtc = DateTime.MinValue;
             _signalCandidateSinceUtc = DateTime.MinValue;
-            _manualHeldMemoryStep = -1;
+            _manualMemoryStep = -1;
             _manualNextRequested = true;
             _state = ScannerState.Scanning;
         }
@@ -1309,8 +1309,8 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                         if (manualNext)
                         {
                             _manualNextRequested = false;
-                            manualStep = _manualHeldMemoryStep;
-                            _manualHeldMemoryStep = 0;
+                            manualStep = _manualMemoryStep;
+                            _manualMemoryStep = 0;
                         }
                     }
 
@@ -1351,7 +1351,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                         lock (_channelLock)
                         {
                             var peakIndex = _channels.FindIndex(c =>
-                                c.Id == target && c.Enabled && !c.Skip && !IsTemporarilySkipped_NoLock(c));
+                                c.Id == target && c.Enabled && !c.Skip && !IsTemporarilySkippedLocked(c));
 
                             if (peakIndex >= 0)
                             {
@@ -1615,7 +1615,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 if (!needsAdvance)
                 {
                     var current = _channels[_currentIndex];
-                    needsAdvance = current.Skip || !current.Enabled || IsTemporarilySkipped_NoLock(current);
+                    needsAdvance = current.Skip || !current.Enabled || IsTemporarilySkippedLocked(current);
                 }
 
                 if (needsAdvance)
@@ -2179,7 +2179,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 var index = (current + step) % _channels.Count;
                 var channel = _channels[index];
 
-                if (channel.Enabled && !channel.Skip && !IsTemporarilySkipped_NoLock(channel))
+                if (channel.Enabled && !channel.Skip && !IsTemporarilySkippedLocked(channel))
                 {
                     return index;
                 }
@@ -2212,7 +2212,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                 var index = ((current - step) % _channels.Count + _channels.Count) % _channels.Count;
                 var channel = _channels[index];
 
-                if (channel.Enabled && !channel.Skip && !IsTemporarilySkipped_NoLock(channel))
+                if (channel.Enabled && !channel.Skip && !IsTemporarilySkippedLocked(channel))
                 {
                     return index;
                 }
@@ -2369,7 +2369,7 @@ public sealed class RtlSdrMemoryScanner : IDisposable
                     centerFrequencyHz,
                     CurrentChannel?.Id ?? Guid.Empty,
                     _channels
-                        .Where(c => c.Enabled && !c.Skip && !IsTemporarilySkipped_NoLock(c))
+                        .Where(c => c.Enabled && !c.Skip && !IsTemporarilySkippedLocked(c))
                         .Select(c => new RadioPeakMemory.Memory(c.Id, c.FrequencyHz, c.Modulation.ToString())),
                     DateTime.UtcNow);
             }
