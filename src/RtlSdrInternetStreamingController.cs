@@ -258,16 +258,14 @@ namespace LandaLia
 
                 if (startCloudflareTunnel)
                 {
-                    string internetUrl = await streamer.StartQuickCloudflareTunnelAsync();
-                    result = internetUrl;
+                    result = await streamer.StartQuickCloudflareTunnelAsync();
 
                     if (!string.IsNullOrWhiteSpace(ScannerUserName))
                     {
                         // The directory page URL replaces the tunnel URL as the result, so callers
                         // hand out the stable directory address. This step runs only when a tunnel
                         // was requested and a username is set.
-                        string playerUrl = await RegisterScannerDirectoryAsync(ScannerUserName, streamer.InternetPlayerUrl);
-                        result = playerUrl;
+                        result = await RegisterScannerDirectoryAsync(ScannerUserName, streamer.InternetPlayerUrl);
                         // The heartbeat starts only after a successful registration, because
                         // RegisterScannerDirectoryAsync throws on failure and control goes to the
                         // catch block.
