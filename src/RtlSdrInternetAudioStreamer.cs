@@ -559,14 +559,14 @@ namespace LandaLia
 
             if (path == "/status.json")
             {
-                object status;
+                object scannerState;
 
                 lock (_syncRoot)
                 {
-                    status = new { paused = _scannerPaused, peakFrequencyHz = _peakFrequencyHz, receiver = _receiverSettings };
+                    scannerState = new { paused = _scannerPaused, peakFrequencyHz = _peakFrequencyHz, receiver = _receiverSettings };
                 }
 
-                return (200, "application/json", JsonSerializer.SerializeToUtf8Bytes(new { status = CreateStatus(), scanner = status }, JsonOptions));
+                return (200, "application/json", JsonSerializer.SerializeToUtf8Bytes(new { status = CreateStatus(), scanner = scannerState }, JsonOptions));
             }
 
             string name = Path.GetFileName(path);
