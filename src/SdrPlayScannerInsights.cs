@@ -385,7 +385,7 @@ private TabItem NewTab(string header, UIElement content, Style style)
         var current=scanner.CurrentChannel;
         if(current==null||current.FrequencyHz!=_activeSignalFrequency) return;
         bool repeated=_recentDetections.TryGetValue(_activeSignalFrequency,out var recent)&&recent.Count>=12;
-        bool wideband=false;
+        bool steadyCarrier=false;
         lock(_activeSignalSamples)
             if(_active.TryGetValue(current.Id,out var row)
                &&DateTime.Now-row.StartedAt>=TimeSpan.FromSeconds(20)
@@ -393,9 +393,9 @@ private TabItem NewTab(string header, UIElement content, Style style)
             {
                 double average=_activeSignalSamples.Average();
                 double deviation=Math.Sqrt(_activeSignalSamples.Average(value=>Math.Pow(value-average,2)));
-                wideband=deviation<0.75;
+                steadyCarrier=deviation<0.75;
             }
-        if(!wideband&&!repeated) return;
+        if(!steadyCarrier&&!repeated) return;
         try
         {
             scanner.TemporarilySkipCurrentChannelUntil(DateTime.UtcNow.AddMinutes(10));
