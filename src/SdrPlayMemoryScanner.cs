@@ -763,13 +763,13 @@ namespace LandaLia
                         // This is an opening-threshold test. For digital modes it only feeds
                         // CanAdvance; for analog modes the decision, including delay and hang,
                         // comes from EvaluateSquelch.
-                        bool squelch = hasFreshSpectrum &&
+                        bool aboveSquelch = hasFreshSpectrum &&
                             _level >= (channel.SquelchDb ??
                                 Options.GlobalSquelchDb) &&
                             (_level - _noise) >=
                                 Options.SquelchAboveNoiseDb;
 
-                        bool hold = digitalMode
+                        bool squelchOpen = digitalMode
                             ? _digitalGate.IsOpen(
                                 DateTime.UtcNow,
                                 channel.HangMilliseconds ??
@@ -786,9 +786,9 @@ namespace LandaLia
                                 channel.Clone(),
                                 _level,
                                 _noise,
-                                hold));
+                                squelchOpen));
 
-                        if (hold)
+                        if (squelchOpen)
                         {
                             if (!_squelchOpen)
                             {
@@ -839,18 +839,18 @@ namespace LandaLia
                         // active for the pause and resume timer.
                         bool keepActive = digitalMode
                             ? _digitalGate.IsOpen(now, 0)
-                            : hold && hasFreshSpectrum &&
+                            : squelchOpen && hasFreshSpectrum &&
                             _level >= (channel.SquelchDb ??
                                 Options.GlobalSquelchDb) &&
                             (_level - _noise) >=
                                 Options.SquelchAboveNoiseDb -
                                 Options.SquelchHysteresisDb;
 
-                        bool possibleSignal = digitalMode
+                        bool dwellElapsed = digitalMode
                             ? _digitalGate.CanAdvance(
                                 now,
                                 startUtc,
-                                squelch,
+                                aboveSquelch,
                                 Options.ChannelDwellMilliseconds)
                             : (now - startUtc).TotalMilliseconds >=
                                 Options.ChannelDwellMilliseconds;
@@ -873,7 +873,7 @@ namespace LandaLia
                         bool shouldAdvance = timer.ShouldAdvance(
                             now,
                             keepActive,
-                            possibleSignal,
+                            dwellElapsed,
                             channel.ScanPauseSeconds,
                             channel.ScanResumeSeconds);
 
