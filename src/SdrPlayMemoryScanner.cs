@@ -1335,7 +1335,7 @@ namespace LandaLia
             int peakIndex = size / 2;
 
             // Ignore the very centre and the edge of the limited SDRplay bandwidth.
-            int ignoredDcBins = Math.Max(3, 2048 / 128);
+            int ignoredDcBins = Math.Max(3, SpectrumFftSize / 128);
             int ignoredEdgeBins = Math.Max(4, 40);
 
             for (int i = 0; i < size; i++)
