@@ -9,9 +9,9 @@ using System.Threading.Tasks;
 namespace LandaLia
 {
     /// <summary>
-    /// Nagrywa audio z natywnego SdrPlaySdrAudioProbe do MP3 za pomocą ffmpeg.exe.
+    /// Nagrywa audio z natywnego SdrPlayFeatureScanner do MP3 za pomocą ffmpeg.exe.
     ///
-    /// Wejście PCM: signed 16-bit little-endian, mono, sample rate zgodny z SdrPlaySdrAudioProbe.
+    /// Wejście PCM: signed 16-bit little-endian, mono, sample rate zgodny z SdrPlayFeatureScanner.
     /// Wyjście: MP3, w strukturze:
     ///
     /// RecordingsDirectory/
